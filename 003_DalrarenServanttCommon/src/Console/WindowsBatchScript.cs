@@ -53,6 +53,11 @@ namespace Dalraren.Servantt.Common.Console
             sb.Insert(0, sbSuperUserCheck.ToString());
         }
 
+        public override string ToString()
+        {
+            return sb.ToString();
+        }
+
         /// <summary>
         /// Caret goes first so the carets added by later replacements are not doubled. Percent
         /// signs are doubled for batch expansion.
