@@ -1,5 +1,3 @@
-using Dalraren.SQLServer.Utility;
-using c = Dalraren.SQLServer.Configuration;
 using Microsoft.SqlServer.Management.Smo;
 using System;
 using System.Collections.Generic;
