@@ -7,6 +7,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using SQLObjectType = Dalraren.SQLServer.SQLObjects.SQLObject.SQLObjectType;
+// Table here is SMO's table (the code reads its Schema and Parent.Tables), not the SQLObjects one.
+using Table = Microsoft.SqlServer.Management.Smo.Table;
 
 namespace Dalraren.Servantt.Resources.SQLServer.SMOScript
 {
@@ -122,10 +124,12 @@ drop table [aleluia]][]
 
                 return columns;
             };
+            var scriptedSince = DateTime.UtcNow;
+            var previousScripts = ExistingObjects.ReadScripts(outputPath);
             scripter.ScriptAllSQLObjects();
 
             List<SQLObject> SQLObjects = new List<SQLObject>();
-            SQLObjects.LoadPreviouslyExistingObjects(outputPath);
+            SQLObjects.LoadPreviouslyExistingObjects(outputPath, previousScripts, scriptedSince);
 
             SQLScript masterScript = new SQLScript("");
             StringBuilder upgradeScript = new StringBuilder();
@@ -146,7 +150,7 @@ drop table [aleluia]][]
             // one object.
             bool first = true;
 
-            foreach (SQLObject obj in SQLObjects.Where(x => x.ObjectStatus == SQLObjectStatus.Modified && x.ObjectType == SQLObjectType.Tables))
+            foreach (SQLObject obj in SQLObjects.Where(x => x.ObjectStatus == SQLObjectStatus.Modified && x.ObjectType == SQLObjectType.Table))
             {
                 if (first)
                 {
@@ -177,7 +181,7 @@ ALTER TABLE [{0}].[{1}]
             first = true;
             // Added tables go before other added or modified objects so that keys, defaults and
             // code that depend on them find them already there.
-            foreach (SQLObject obj in SQLObjects.Where(x => x.ObjectStatus == SQLObjectStatus.Added && x.ObjectType == SQLObjectType.Tables))
+            foreach (SQLObject obj in SQLObjects.Where(x => x.ObjectStatus == SQLObjectStatus.Added && x.ObjectType == SQLObjectType.Table))
             {
                 if (first)
                 {
@@ -199,7 +203,7 @@ ALTER TABLE [{0}].[{1}]
             }
 
             first = true;
-            foreach (SQLObject obj in SQLObjects.Where(x => (x.ObjectStatus == SQLObjectStatus.Modified || x.ObjectStatus == SQLObjectStatus.Added) && x.ObjectType != SQLObjectType.Tables))
+            foreach (SQLObject obj in SQLObjects.Where(x => (x.ObjectStatus == SQLObjectStatus.Modified || x.ObjectStatus == SQLObjectStatus.Added) && x.ObjectType != SQLObjectType.Table))
             {
                 if (first)
                 {
@@ -213,9 +217,9 @@ ALTER TABLE [{0}].[{1}]
                 if (obj.ObjectStatus == SQLObjectStatus.Added)
                 {
                     SQLScript sql = new SQLScript(obj.CreateScript);
-                    if (obj.ObjectType != SQLObjectType.Relationships && obj.ObjectType != SQLObjectType.Defaults && obj.ObjectType != SQLObjectType.Roles)
+                    if (obj.ObjectType != SQLObjectType.Relationships && obj.ObjectType != SQLObjectType.Defaults && obj.ObjectType != SQLObjectType.DatabaseRole)
                     {
-                        obj.Object.GetType().GetProperty("Name");
+                        obj.Object?.GetType().GetProperty("Name");
                         upgradeScript.AppendLine(sql.Script);
                         rollbackScript.AppendLine(obj.DropScript);
                     }
@@ -258,7 +262,7 @@ ALTER TABLE [{0}].[{1}]
                 rollbackScript.AppendLine(" -- " + obj.LocalFilePath);
 
                 upgradeScript.AppendLine(obj.DropScript);
-                if (obj.ObjectType == SQLObjectType.Tables)
+                if (obj.ObjectType == SQLObjectType.Table)
                 {
                     rollbackScript.AppendLine("-- this script should be hand-edited");
                     rollbackScript.AppendLine(" -- recreate table?? ");

@@ -3,6 +3,8 @@ using Microsoft.SqlServer.Management.Smo;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using Obj = Dalraren.SQLServer.SQLObjects;
 using SQLObjectType = Dalraren.SQLServer.SQLObjects.SQLObject.SQLObjectType;
 
 namespace Dalraren.Servantt.Resources.SQLServer.SMOScript
@@ -42,8 +44,68 @@ namespace Dalraren.Servantt.Resources.SQLServer.SMOScript
 
     public static class ExistingObjects
     {
-        public static void LoadPreviouslyExistingObjects(this List<SQLObject> list, string outputPath)
+        /// <summary>
+        /// The object kinds by the subfolder FSDatabaseScripter writes them to.
+        /// </summary>
+        static readonly Dictionary<string, Tuple<SQLObjectType, Func<string, Obj.SQLObject>>> Kinds = new Dictionary<string, Tuple<SQLObjectType, Func<string, Obj.SQLObject>>>
         {
+            { Scripter.FSDatabaseScripter.SUBFOLDER_SCHEMA, Tuple.Create<SQLObjectType, Func<string, Obj.SQLObject>>(SQLObjectType.Schema, Obj.Schema.FromIdentifier) },
+            { Scripter.FSDatabaseScripter.SUBFOLDER_DATABASEROLE, Tuple.Create<SQLObjectType, Func<string, Obj.SQLObject>>(SQLObjectType.DatabaseRole, Obj.DatabaseRole.FromIdentifier) },
+            { Scripter.FSDatabaseScripter.SUBFOLDER_USER, Tuple.Create<SQLObjectType, Func<string, Obj.SQLObject>>(SQLObjectType.User, Obj.User.FromIdentifier) },
+            { Scripter.FSDatabaseScripter.SUBFOLDER_USERDEFINEDDATATYPE, Tuple.Create<SQLObjectType, Func<string, Obj.SQLObject>>(SQLObjectType.UserDefinedDataType, Obj.UserDefinedDataType.FromIdentifier) },
+            { Scripter.FSDatabaseScripter.SUBFOLDER_USERDEFINEDTABLETYPE, Tuple.Create<SQLObjectType, Func<string, Obj.SQLObject>>(SQLObjectType.UserDefinedTableType, Obj.UserDefinedTableType.FromIdentifier) },
+            { Scripter.FSDatabaseScripter.SUBFOLDER_TABLE, Tuple.Create<SQLObjectType, Func<string, Obj.SQLObject>>(SQLObjectType.Table, Obj.Table.FromIdentifier) },
+            { Scripter.FSDatabaseScripter.SUBFOLDER_VIEW, Tuple.Create<SQLObjectType, Func<string, Obj.SQLObject>>(SQLObjectType.View, Obj.View.FromIdentifier) },
+            { Scripter.FSDatabaseScripter.SUBFOLDER_USERDEFINEDFUNCTION, Tuple.Create<SQLObjectType, Func<string, Obj.SQLObject>>(SQLObjectType.UserDefinedFunction, Obj.UserDefinedFunction.FromIdentifier) },
+            { Scripter.FSDatabaseScripter.SUBFOLDER_STOREDPROCEDURE, Tuple.Create<SQLObjectType, Func<string, Obj.SQLObject>>(SQLObjectType.StoredProcedure, Obj.StoredProcedure.FromIdentifier) },
+            { Scripter.FSDatabaseScripter.SUBFOLDER_TRIGGER, Tuple.Create<SQLObjectType, Func<string, Obj.SQLObject>>(SQLObjectType.Trigger, Obj.Trigger.FromIdentifier) },
+            { Scripter.FSDatabaseScripter.SUBFOLDER_DDLTRIGGER, Tuple.Create<SQLObjectType, Func<string, Obj.SQLObject>>(SQLObjectType.DDLTrigger, Obj.DDLTrigger.FromIdentifier) },
+        };
+
+        static IEnumerable<FileInfo> ObjectScripts(string outputPath)
+        {
+            return Kinds.Keys.Select(x => new DirectoryInfo(Path.Combine(outputPath, x))).Where(x => x.Exists)
+                .SelectMany(x => x.GetFiles("*.sql").OrderBy(y => y.Name, StringComparer.OrdinalIgnoreCase))
+                .Where(x => !x.Name.EndsWith(".Permissions.sql", StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The object scripts outputPath holds, by path: taken before the scripting run overwrites
+        /// them.
+        /// </summary>
+        public static Dictionary<string, string> ReadScripts(string outputPath)
+        {
+            return ObjectScripts(outputPath).ToDictionary(x => x.FullName, x => File.ReadAllText(x.FullName));
+        }
+
+        /// <summary>
+        /// Compares the scripts outputPath held before the run (previousScripts) with those the
+        /// run wrote since scriptedSince: a script the run wrote is Added when it is new, else
+        /// Modified or Unmodified by its text; a previous script the run did not write again is
+        /// Deleted.
+        /// </summary>
+        public static void LoadPreviouslyExistingObjects(this List<SQLObject> list, string outputPath, Dictionary<string, string> previousScripts, DateTime scriptedSince)
+        {
+            foreach (var file in ObjectScripts(outputPath))
+            {
+                string previous;
+                bool existed = previousScripts.TryGetValue(file.FullName, out previous);
+                bool written = file.LastWriteTimeUtc >= scriptedSince;
+                var status = !written ? SQLObjectStatus.Deleted : !existed ? SQLObjectStatus.Added : previous == File.ReadAllText(file.FullName) ? SQLObjectStatus.Unmodified : SQLObjectStatus.Modified;
+                var kind = Kinds[file.Directory.Name];
+                var obj = new SQLObject(file.FullName, kind.Item1, status);
+                obj.CreateScript = written ? File.ReadAllText(file.FullName) : null;
+                obj.PreviousCreateScript = previous;
+                try
+                {
+                    obj.DropScript = kind.Item2(Path.GetFileNameWithoutExtension(file.Name)).DropScript();
+                }
+                catch (FormatException)
+                {
+                    // A file whose name is no identifier keeps the placeholder.
+                }
+                list.Add(obj);
+            }
         }
     }
 }

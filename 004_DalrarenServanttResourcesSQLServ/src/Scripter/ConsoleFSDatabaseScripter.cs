@@ -28,6 +28,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
             {
                 Database = GetDatabaseFromCommandLineOrConsole(Credentials.Server);
             }
+            Database.Credentials = Credentials;
             OutputPath = GetOutputPathFromCommandLineOrCurrentPath();
         }
 
@@ -74,9 +75,9 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
             {
                 credentials = SQLServerCredentials.GetFromConsole(server);
             }
-            // The result of this call is discarded. The database is resolved later by
-            // GetDatabaseFromCommandLineOrConsole.
-            SQLServerDatabase.GetFromCommandLine(Args, server);
+            // Without a "database" argument the login's default, master, is taken, and the
+            // constructor asks for another one.
+            Database = SQLServerDatabase.GetFromCommandLine(Args, server) ?? new SQLServerDatabase(server, "master");
             string connectionString = credentials.ConnectionString;
             System.Data.SqlClient.SqlConnectionStringBuilder connectionStringBuilder = new System.Data.SqlClient.SqlConnectionStringBuilder(connectionString);
             // The password is masked only in this printed copy. The returned credentials keep the

@@ -33,6 +33,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
             {
                 Database = GetDatabaseFromCommandLineOrConsole(Credentials.Server);
             }
+            Database.Credentials = Credentials;
         }
         /// <summary>
         /// Schemas, database roles and users are scripted only when their include switch is
@@ -56,7 +57,9 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
             if (credentials == null)
                 credentials = SQLServerCredentials.GetFromConsole(sqlServer);
 
-            SQLServerDatabase db = SQLServerDatabase.GetFromCommandLine(Args, sqlServer);
+            // Without a "database" argument the login's default, master, is taken, and the
+            // constructor asks for another one.
+            Database = SQLServerDatabase.GetFromCommandLine(Args, sqlServer) ?? new SQLServerDatabase(sqlServer, "master");
 
             // The full connection string, login included, is echoed to the console.
             string connection = credentials.ConnectionString;

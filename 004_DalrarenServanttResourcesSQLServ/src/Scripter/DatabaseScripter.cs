@@ -391,7 +391,8 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
         public DatabaseScripter(SQLServerDatabase database)
         {
-            Credentials = database.Credentials;
+            // The console scripters pass null and resolve the database themselves.
+            Credentials = database?.Credentials;
             Database = database;
             IgnoredSchemas = new List<string>();
 

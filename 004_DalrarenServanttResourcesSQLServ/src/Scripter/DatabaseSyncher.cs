@@ -133,7 +133,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
             // ToList takes a snapshot, so changes made to the collections during the loop do not
             // affect which actions run. The cast fails for any object typed StoredProcedures that
             // is not a StoredProcedure.
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.StoredProcedures).Select(x => new Tuple<StoredProcedure, SqlObjectActionEnum>((StoredProcedure)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.StoredProcedure).Select(x => new Tuple<StoredProcedure, SqlObjectActionEnum>((StoredProcedure)x.Item1, x.Item2)).ToList())
             {
                 // An error on one object is logged and the loop moves on. Files already written
                 // for that object stay on disk.
@@ -143,7 +143,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Add:
+                        case SqlObjectActionEnum.CreateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_STOREDPROCEDURE, sp.Item1.ScriptCreate);
                             WritePermissionsScript(sp.Item1, SUBFOLDER_STOREDPROCEDURE, sp.Item1.ScriptPermissions);
                             // ExistingScripts gets a fresh copy built from the name with only the
@@ -156,7 +156,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Change:
+                        case SqlObjectActionEnum.UpdateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_STOREDPROCEDURE, sp.Item1.ScriptCreate);
                             WritePermissionsScript(sp.Item1, SUBFOLDER_STOREDPROCEDURE, sp.Item1.ScriptPermissions);
                             // Single throws if no script, or more than one, matches by type and
@@ -169,7 +169,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Remove:
+                        case SqlObjectActionEnum.DeleteScript:
                             // The file is deleted before the lookup. A failed lookup therefore
                             // still leaves the file removed.
                             DeleteCreateScript(sp.Item1, SUBFOLDER_STOREDPROCEDURE);
@@ -183,7 +183,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.StoredProcedures);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.StoredProcedure);
                     }
                 }
                 catch (Exception ex)
@@ -196,7 +196,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
             // The second pass runs after every file action of this type, so database changes never
             // interleave with file writes of the same type.
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.StoredProcedures).Select(x => new Tuple<StoredProcedure, SqlObjectActionEnum>((StoredProcedure)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.StoredProcedure).Select(x => new Tuple<StoredProcedure, SqlObjectActionEnum>((StoredProcedure)x.Item1, x.Item2)).ToList())
             {
                 try
                 {
@@ -204,7 +204,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Upgrade:
+                        case SqlObjectActionEnum.CreateObject:
                             // ExistingObjects is only updated when ApplyToSQL reports that every
                             // batch succeeded. In change-file mode it reports false, so the
                             // collection is left as it is.
@@ -219,7 +219,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 }
                             }
                             break;
-                        case SqlObjectActionEnum.Synch:
+                        case SqlObjectActionEnum.UpgradeDatabase:
                             // The alter script is run, but the stored text is taken from
                             // ScriptCreate. This keeps the recorded text comparable with the
                             // script files.
@@ -235,7 +235,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                             break;
                         // This case only drops the object. Nothing here recreates it; the object
                         // is removed from ExistingObjects.
-                        case SqlObjectActionEnum.DropAndCreate:
+                        case SqlObjectActionEnum.DropObject:
                             if (ApplyDropScript(sp.Item1, SUBFOLDER_STOREDPROCEDURE))
                             {
                                 newSp = (StoredProcedure)ExistingObjects.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -249,7 +249,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.StoredProcedures);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.StoredProcedure);
                     }
                 }
                 catch (Exception ex)
@@ -265,7 +265,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
             Info("========== Scripting Views to Folder... ==========");
 
             // Same two-pass layout and rules as SynchStoredProcedures, for views.
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.Views).Select(x => new Tuple<View, SqlObjectActionEnum>((View)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.View).Select(x => new Tuple<View, SqlObjectActionEnum>((View)x.Item1, x.Item2)).ToList())
             {
                 try
                 {
@@ -273,7 +273,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Add:
+                        case SqlObjectActionEnum.CreateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_VIEW, sp.Item1.ScriptCreate);
                             WritePermissionsScript(sp.Item1, SUBFOLDER_VIEW, sp.Item1.ScriptPermissions);
                             newSp = View.FromIdentifier(sp.Item1.FullName);
@@ -284,7 +284,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Change:
+                        case SqlObjectActionEnum.UpdateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_VIEW, sp.Item1.ScriptCreate);
                             WritePermissionsScript(sp.Item1, SUBFOLDER_VIEW, sp.Item1.ScriptPermissions);
                             newSp = (View)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -294,7 +294,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Remove:
+                        case SqlObjectActionEnum.DeleteScript:
                             DeleteCreateScript(sp.Item1, SUBFOLDER_VIEW);
                             newSp = (View)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
                             ExistingScripts.Remove(newSp);
@@ -306,7 +306,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.Views);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.View);
                     }
                 }
                 catch (Exception ex)
@@ -317,7 +317,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
             Info("========== Upgrading Views to Database... ==========");
 
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.Views).Select(x => new Tuple<View, SqlObjectActionEnum>((View)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.View).Select(x => new Tuple<View, SqlObjectActionEnum>((View)x.Item1, x.Item2)).ToList())
             {
                 try
                 {
@@ -325,7 +325,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Upgrade:
+                        case SqlObjectActionEnum.CreateObject:
                             if (ApplyCreateScript(sp.Item1, SUBFOLDER_VIEW, sp.Item1.ScriptCreate))
                             {
                                 newSp = View.FromIdentifier(sp.Item1.FullName);
@@ -337,7 +337,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 }
                             }
                             break;
-                        case SqlObjectActionEnum.Synch:
+                        case SqlObjectActionEnum.UpgradeDatabase:
                             if (ApplyAlterScript(sp.Item1, SUBFOLDER_VIEW, sp.Item1.ScriptAlter))
                             {
                                 newSp = (View)ExistingObjects.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -348,7 +348,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 }
                             }
                             break;
-                        case SqlObjectActionEnum.DropAndCreate:
+                        case SqlObjectActionEnum.DropObject:
                             if (ApplyDropScript(sp.Item1, SUBFOLDER_VIEW))
                             {
                                 newSp = (View)ExistingObjects.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -362,7 +362,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.Views);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.View);
                     }
                 }
                 catch (Exception ex)
@@ -381,7 +381,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
         {
             Info("========== Scripting Functions to Folder... ==========");
 
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.UserDefinedFunctions).Select(x => new Tuple<UserDefinedFunction, SqlObjectActionEnum>((UserDefinedFunction)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.UserDefinedFunction).Select(x => new Tuple<UserDefinedFunction, SqlObjectActionEnum>((UserDefinedFunction)x.Item1, x.Item2)).ToList())
             {
                 try
                 {
@@ -389,7 +389,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Add:
+                        case SqlObjectActionEnum.CreateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_USERDEFINEDFUNCTION, sp.Item1.ScriptCreate);
                             WritePermissionsScript(sp.Item1, SUBFOLDER_USERDEFINEDFUNCTION, sp.Item1.ScriptPermissions);
                             newSp = UserDefinedFunction.FromIdentifier(sp.Item1.FullName);
@@ -400,7 +400,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Change:
+                        case SqlObjectActionEnum.UpdateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_USERDEFINEDFUNCTION, sp.Item1.ScriptCreate);
                             WritePermissionsScript(sp.Item1, SUBFOLDER_USERDEFINEDFUNCTION, sp.Item1.ScriptPermissions);
                             newSp = (UserDefinedFunction)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -410,7 +410,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Remove:
+                        case SqlObjectActionEnum.DeleteScript:
                             DeleteCreateScript(sp.Item1, SUBFOLDER_USERDEFINEDFUNCTION);
                             newSp = (UserDefinedFunction)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
                             ExistingScripts.Remove(newSp);
@@ -422,7 +422,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.UserDefinedFunctions);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.UserDefinedFunction);
                     }
                 }
                 catch (Exception ex)
@@ -433,7 +433,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
             Info("========== Upgrading Functions to Database... ==========");
 
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.UserDefinedFunctions).Select(x => new Tuple<UserDefinedFunction, SqlObjectActionEnum>((UserDefinedFunction)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.UserDefinedFunction).Select(x => new Tuple<UserDefinedFunction, SqlObjectActionEnum>((UserDefinedFunction)x.Item1, x.Item2)).ToList())
             {
                 try
                 {
@@ -441,7 +441,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Upgrade:
+                        case SqlObjectActionEnum.CreateObject:
                             if (ApplyCreateScript(sp.Item1, SUBFOLDER_USERDEFINEDFUNCTION, sp.Item1.ScriptCreate))
                             {
                                 newSp = UserDefinedFunction.FromIdentifier(sp.Item1.FullName);
@@ -453,7 +453,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 }
                             }
                             break;
-                        case SqlObjectActionEnum.Synch:
+                        case SqlObjectActionEnum.UpgradeDatabase:
                             if (ApplyAlterScript(sp.Item1, SUBFOLDER_USERDEFINEDFUNCTION, sp.Item1.ScriptAlter))
                             {
                                 newSp = (UserDefinedFunction)ExistingObjects.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -464,7 +464,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 }
                             }
                             break;
-                        case SqlObjectActionEnum.DropAndCreate:
+                        case SqlObjectActionEnum.DropObject:
                             if (ApplyDropScript(sp.Item1, SUBFOLDER_USERDEFINEDFUNCTION))
                             {
                                 newSp = (UserDefinedFunction)ExistingObjects.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -478,7 +478,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.UserDefinedFunctions);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.UserDefinedFunction);
                     }
                 }
                 catch (Exception ex)
@@ -505,7 +505,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Add:
+                        case SqlObjectActionEnum.CreateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_USERDEFINEDDATATYPE, sp.Item1.ScriptCreate);
                             WritePermissionsScript(sp.Item1, SUBFOLDER_USERDEFINEDDATATYPE, sp.Item1.ScriptPermissions);
                             newSp = UserDefinedDataType.FromIdentifier(sp.Item1.FullName);
@@ -516,7 +516,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Change:
+                        case SqlObjectActionEnum.UpdateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_USERDEFINEDDATATYPE, sp.Item1.ScriptCreate);
                             WritePermissionsScript(sp.Item1, SUBFOLDER_USERDEFINEDDATATYPE, sp.Item1.ScriptPermissions);
                             newSp = (UserDefinedDataType)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -526,7 +526,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Remove:
+                        case SqlObjectActionEnum.DeleteScript:
                             DeleteCreateScript(sp.Item1, SUBFOLDER_USERDEFINEDDATATYPE);
                             newSp = (UserDefinedDataType)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
                             ExistingScripts.Remove(newSp);
@@ -557,7 +557,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Upgrade:
+                        case SqlObjectActionEnum.CreateObject:
                             if (ApplyCreateScript(sp.Item1, SUBFOLDER_USERDEFINEDDATATYPE, sp.Item1.ScriptCreate))
                             {
                                 newSp = UserDefinedDataType.FromIdentifier(sp.Item1.FullName);
@@ -569,7 +569,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 }
                             }
                             break;
-                        case SqlObjectActionEnum.Synch:
+                        case SqlObjectActionEnum.UpgradeDatabase:
                             if (ApplyAlterScript(sp.Item1, SUBFOLDER_USERDEFINEDDATATYPE, sp.Item1.ScriptAlter))
                             {
                                 newSp = (UserDefinedDataType)ExistingObjects.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -580,7 +580,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 }
                             }
                             break;
-                        case SqlObjectActionEnum.DropAndCreate:
+                        case SqlObjectActionEnum.DropObject:
                             if (ApplyDropScript(sp.Item1, SUBFOLDER_USERDEFINEDDATATYPE))
                             {
                                 newSp = (UserDefinedDataType)ExistingObjects.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -622,7 +622,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Add:
+                        case SqlObjectActionEnum.CreateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_USERDEFINEDTABLETYPE, sp.Item1.ScriptCreate);
                             WritePermissionsScript(sp.Item1, SUBFOLDER_USERDEFINEDTABLETYPE, sp.Item1.ScriptPermissions);
                             newSp = UserDefinedTableType.FromIdentifier(sp.Item1.FullName);
@@ -633,7 +633,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Change:
+                        case SqlObjectActionEnum.UpdateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_USERDEFINEDTABLETYPE, sp.Item1.ScriptCreate);
                             WritePermissionsScript(sp.Item1, SUBFOLDER_USERDEFINEDTABLETYPE, sp.Item1.ScriptPermissions);
                             newSp = (UserDefinedTableType)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -643,7 +643,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Remove:
+                        case SqlObjectActionEnum.DeleteScript:
                             DeleteCreateScript(sp.Item1, SUBFOLDER_USERDEFINEDTABLETYPE);
                             newSp = (UserDefinedTableType)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
                             ExistingScripts.Remove(newSp);
@@ -674,7 +674,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Upgrade:
+                        case SqlObjectActionEnum.CreateObject:
                             if (ApplyCreateScript(sp.Item1, SUBFOLDER_USERDEFINEDTABLETYPE, sp.Item1.ScriptCreate))
                             {
                                 newSp = UserDefinedTableType.FromIdentifier(sp.Item1.FullName);
@@ -686,7 +686,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 }
                             }
                             break;
-                        case SqlObjectActionEnum.Synch:
+                        case SqlObjectActionEnum.UpgradeDatabase:
                             if (ApplyAlterScript(sp.Item1, SUBFOLDER_USERDEFINEDTABLETYPE, sp.Item1.ScriptAlter))
                             {
                                 newSp = (UserDefinedTableType)ExistingObjects.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -697,7 +697,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 }
                             }
                             break;
-                        case SqlObjectActionEnum.DropAndCreate:
+                        case SqlObjectActionEnum.DropObject:
                             if (ApplyDropScript(sp.Item1, SUBFOLDER_USERDEFINEDTABLETYPE))
                             {
                                 newSp = (UserDefinedTableType)ExistingObjects.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -731,7 +731,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
         {
             Info("========== Scripting Triggers to Folder... ==========");
 
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.Triggers).Select(x => new Tuple<Trigger, SqlObjectActionEnum>((Trigger)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.Trigger).Select(x => new Tuple<Trigger, SqlObjectActionEnum>((Trigger)x.Item1, x.Item2)).ToList())
             {
                 try
                 {
@@ -739,7 +739,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Add:
+                        case SqlObjectActionEnum.CreateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_TRIGGER, sp.Item1.ScriptCreate);
                             newSp = Trigger.FromIdentifier(sp.Item1.FullName);
                             newSp.ScriptCreate = new SQLScript(sp.Item1.ScriptCreate.Script);
@@ -749,7 +749,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Change:
+                        case SqlObjectActionEnum.UpdateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_TRIGGER, sp.Item1.ScriptCreate);
                             newSp = (Trigger)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
                             newSp.ScriptCreate = new SQLScript(sp.Item1.ScriptCreate.Script);
@@ -758,7 +758,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Remove:
+                        case SqlObjectActionEnum.DeleteScript:
                             DeleteCreateScript(sp.Item1, SUBFOLDER_TRIGGER);
                             newSp = (Trigger)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
                             ExistingScripts.Remove(newSp);
@@ -770,7 +770,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.Triggers);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.Trigger);
                     }
                 }
                 catch (Exception ex)
@@ -781,7 +781,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
             Info("========== Upgrading Triggers to Database... ==========");
 
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.Triggers).Select(x => new Tuple<Trigger, SqlObjectActionEnum>((Trigger)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.Trigger).Select(x => new Tuple<Trigger, SqlObjectActionEnum>((Trigger)x.Item1, x.Item2)).ToList())
             {
                 try
                 {
@@ -789,7 +789,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Upgrade:
+                        case SqlObjectActionEnum.CreateObject:
                             if (ApplyCreateScript(sp.Item1, SUBFOLDER_TRIGGER, sp.Item1.ScriptCreate))
                             {
                                 newSp = Trigger.FromIdentifier(sp.Item1.FullName);
@@ -801,7 +801,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 }
                             }
                             break;
-                        case SqlObjectActionEnum.Synch:
+                        case SqlObjectActionEnum.UpgradeDatabase:
                             if (ApplyAlterScript(sp.Item1, SUBFOLDER_TRIGGER, sp.Item1.ScriptAlter))
                             {
                                 newSp = (Trigger)ExistingObjects.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -812,7 +812,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 }
                             }
                             break;
-                        case SqlObjectActionEnum.DropAndCreate:
+                        case SqlObjectActionEnum.DropObject:
                             if (ApplyDropScript(sp.Item1, SUBFOLDER_TRIGGER))
                             {
                                 newSp = (Trigger)ExistingObjects.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -826,7 +826,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.Triggers);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.Trigger);
                     }
                 }
                 catch (Exception ex)
@@ -846,7 +846,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
         {
             Info("========== Scripting Database Triggers to Folder... ==========");
 
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.TriggersOnDatabase).Select(x => new Tuple<DDLTrigger, SqlObjectActionEnum>((DDLTrigger)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.DDLTrigger).Select(x => new Tuple<DDLTrigger, SqlObjectActionEnum>((DDLTrigger)x.Item1, x.Item2)).ToList())
             {
                 try
                 {
@@ -854,7 +854,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Add:
+                        case SqlObjectActionEnum.CreateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_DDLTRIGGER, sp.Item1.ScriptCreate);
                             newSp = DDLTrigger.FromIdentifier(sp.Item1.FullName);
                             newSp.ScriptCreate = new SQLScript(sp.Item1.ScriptCreate.Script);
@@ -864,7 +864,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Change:
+                        case SqlObjectActionEnum.UpdateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_DDLTRIGGER, sp.Item1.ScriptCreate);
                             newSp = (DDLTrigger)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
                             newSp.ScriptCreate = new SQLScript(sp.Item1.ScriptCreate.Script);
@@ -873,7 +873,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Remove:
+                        case SqlObjectActionEnum.DeleteScript:
                             DeleteCreateScript(sp.Item1, SUBFOLDER_DDLTRIGGER);
                             newSp = (DDLTrigger)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
                             ExistingScripts.Remove(newSp);
@@ -885,7 +885,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.TriggersOnDatabase);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.DDLTrigger);
                     }
                 }
                 catch (Exception ex)
@@ -896,7 +896,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
             Info("========== Upgrading Database Triggers to Database... ==========");
 
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.TriggersOnDatabase).Select(x => new Tuple<DDLTrigger, SqlObjectActionEnum>((DDLTrigger)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.DDLTrigger).Select(x => new Tuple<DDLTrigger, SqlObjectActionEnum>((DDLTrigger)x.Item1, x.Item2)).ToList())
             {
                 try
                 {
@@ -904,7 +904,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Upgrade:
+                        case SqlObjectActionEnum.CreateObject:
                             if (ApplyCreateScript(sp.Item1, SUBFOLDER_DDLTRIGGER, sp.Item1.ScriptCreate))
                             {
                                 newSp = DDLTrigger.FromIdentifier(sp.Item1.FullName);
@@ -916,7 +916,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 }
                             }
                             break;
-                        case SqlObjectActionEnum.Synch:
+                        case SqlObjectActionEnum.UpgradeDatabase:
                             if (ApplyAlterScript(sp.Item1, SUBFOLDER_DDLTRIGGER, sp.Item1.ScriptAlter))
                             {
                                 newSp = (DDLTrigger)ExistingObjects.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -927,7 +927,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 }
                             }
                             break;
-                        case SqlObjectActionEnum.DropAndCreate:
+                        case SqlObjectActionEnum.DropObject:
                             if (ApplyDropScript(sp.Item1, SUBFOLDER_DDLTRIGGER))
                             {
                                 newSp = (DDLTrigger)ExistingObjects.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -941,7 +941,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.TriggersOnDatabase);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.DDLTrigger);
                     }
                 }
                 catch (Exception ex)
@@ -960,7 +960,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
         {
             Info("========== Scripting Schemas to Folder... ==========");
 
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.Schemas).Select(x => new Tuple<Schema, SqlObjectActionEnum>((Schema)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.Schema).Select(x => new Tuple<Schema, SqlObjectActionEnum>((Schema)x.Item1, x.Item2)).ToList())
             {
                 try
                 {
@@ -968,7 +968,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Add:
+                        case SqlObjectActionEnum.CreateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_SCHEMA, sp.Item1.ScriptCreate);
                             WritePermissionsScript(sp.Item1, SUBFOLDER_SCHEMA, sp.Item1.ScriptPermissions);
                             newSp = Schema.FromIdentifier(sp.Item1.FullName);
@@ -979,7 +979,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Change:
+                        case SqlObjectActionEnum.UpdateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_SCHEMA, sp.Item1.ScriptCreate);
                             WritePermissionsScript(sp.Item1, SUBFOLDER_SCHEMA, sp.Item1.ScriptPermissions);
                             newSp = (Schema)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -989,7 +989,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Remove:
+                        case SqlObjectActionEnum.DeleteScript:
                             DeleteCreateScript(sp.Item1, SUBFOLDER_SCHEMA);
                             newSp = (Schema)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
                             ExistingScripts.Remove(newSp);
@@ -1001,7 +1001,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.Schemas);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.Schema);
                     }
                 }
                 catch (Exception ex)
@@ -1012,7 +1012,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
             Info("========== Upgrading Schemas to Database... ==========");
 
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.Schemas).Select(x => new Tuple<Schema, SqlObjectActionEnum>((Schema)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.Schema).Select(x => new Tuple<Schema, SqlObjectActionEnum>((Schema)x.Item1, x.Item2)).ToList())
             {
                 try
                 {
@@ -1020,7 +1020,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Upgrade:
+                        case SqlObjectActionEnum.CreateObject:
                             if (ApplyCreateScript(sp.Item1, SUBFOLDER_SCHEMA, sp.Item1.ScriptCreate))
                             {
                                 newSp = Schema.FromIdentifier(sp.Item1.FullName);
@@ -1032,12 +1032,12 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 }
                             }
                             break;
-                        case SqlObjectActionEnum.Synch:
+                        case SqlObjectActionEnum.UpgradeDatabase:
                             // Throwing skips the type callback for this action; the catch below
                             // logs the error a second time.
                             Info("Applying {0}... ERROR! Cannot automatically update Schemas", sp.Item1.FullName);
                             throw new Exception("Cannot automatically update Schemas");
-                        case SqlObjectActionEnum.DropAndCreate:
+                        case SqlObjectActionEnum.DropObject:
                             if (ApplyDropScript(sp.Item1, SUBFOLDER_SCHEMA))
                             {
                                 newSp = (Schema)ExistingObjects.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -1051,7 +1051,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.Schemas);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.Schema);
                     }
                 }
                 catch (Exception ex)
@@ -1070,7 +1070,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
         {
             Info("========== Scripting Roles to Folder... ==========");
 
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.DatabaseRoles).Select(x => new Tuple<DatabaseRole, SqlObjectActionEnum>((DatabaseRole)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.DatabaseRole).Select(x => new Tuple<DatabaseRole, SqlObjectActionEnum>((DatabaseRole)x.Item1, x.Item2)).ToList())
             {
                 try
                 {
@@ -1078,7 +1078,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Add:
+                        case SqlObjectActionEnum.CreateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_DATABASEROLE, sp.Item1.ScriptCreate);
                             newSp = DatabaseRole.FromIdentifier(sp.Item1.FullName);
                             newSp.ScriptCreate = new SQLScript(sp.Item1.ScriptCreate.Script);
@@ -1088,7 +1088,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Change:
+                        case SqlObjectActionEnum.UpdateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_DATABASEROLE, sp.Item1.ScriptCreate);
                             newSp = (DatabaseRole)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
                             newSp.ScriptCreate = new SQLScript(sp.Item1.ScriptCreate.Script);
@@ -1097,7 +1097,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Remove:
+                        case SqlObjectActionEnum.DeleteScript:
                             DeleteCreateScript(sp.Item1, SUBFOLDER_DATABASEROLE);
                             newSp = (DatabaseRole)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
                             ExistingScripts.Remove(newSp);
@@ -1109,7 +1109,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.DatabaseRoles);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.DatabaseRole);
                     }
                 }
                 catch (Exception ex)
@@ -1120,7 +1120,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
             Info("========== Upgrading Roles to Database... ==========");
 
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.DatabaseRoles).Select(x => new Tuple<DatabaseRole, SqlObjectActionEnum>((DatabaseRole)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.DatabaseRole).Select(x => new Tuple<DatabaseRole, SqlObjectActionEnum>((DatabaseRole)x.Item1, x.Item2)).ToList())
             {
                 try
                 {
@@ -1128,7 +1128,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Upgrade:
+                        case SqlObjectActionEnum.CreateObject:
                             if (ApplyCreateScript(sp.Item1, SUBFOLDER_DATABASEROLE, sp.Item1.ScriptCreate))
                             {
                                 newSp = DatabaseRole.FromIdentifier(sp.Item1.FullName);
@@ -1140,10 +1140,10 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 }
                             }
                             break;
-                        case SqlObjectActionEnum.Synch:
+                        case SqlObjectActionEnum.UpgradeDatabase:
                             Info("Applying {0}... ERROR! Cannot automatically update Roles", sp.Item1.FullName);
                             throw new Exception("Cannot automatically update Roles");
-                        case SqlObjectActionEnum.DropAndCreate:
+                        case SqlObjectActionEnum.DropObject:
                             if (ApplyDropScript(sp.Item1, SUBFOLDER_DATABASEROLE))
                             {
                                 newSp = (DatabaseRole)ExistingObjects.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -1157,7 +1157,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.DatabaseRoles);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.DatabaseRole);
                     }
                 }
                 catch (Exception ex)
@@ -1176,7 +1176,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
         {
             Info("========== Scripting Users to Folder... ==========");
 
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.Users).Select(x => new Tuple<User, SqlObjectActionEnum>((User)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.User).Select(x => new Tuple<User, SqlObjectActionEnum>((User)x.Item1, x.Item2)).ToList())
             {
                 try
                 {
@@ -1184,7 +1184,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Add:
+                        case SqlObjectActionEnum.CreateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_USER, sp.Item1.ScriptCreate);
                             newSp = User.FromIdentifier(sp.Item1.FullName);
                             newSp.ScriptCreate = new SQLScript(sp.Item1.ScriptCreate.Script);
@@ -1194,7 +1194,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Change:
+                        case SqlObjectActionEnum.UpdateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_USER, sp.Item1.ScriptCreate);
                             newSp = (User)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
                             newSp.ScriptCreate = new SQLScript(sp.Item1.ScriptCreate.Script);
@@ -1203,7 +1203,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Remove:
+                        case SqlObjectActionEnum.DeleteScript:
                             DeleteCreateScript(sp.Item1, SUBFOLDER_USER);
                             newSp = (User)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
                             ExistingScripts.Remove(newSp);
@@ -1215,7 +1215,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.Users);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.User);
                     }
                 }
                 catch (Exception ex)
@@ -1226,7 +1226,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
             Info("========== Upgrading Users to Database... ==========");
 
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.Users).Select(x => new Tuple<User, SqlObjectActionEnum>((User)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.User).Select(x => new Tuple<User, SqlObjectActionEnum>((User)x.Item1, x.Item2)).ToList())
             {
                 try
                 {
@@ -1234,7 +1234,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Upgrade:
+                        case SqlObjectActionEnum.CreateObject:
                             if (ApplyCreateScript(sp.Item1, SUBFOLDER_USER, sp.Item1.ScriptCreate))
                             {
                                 newSp = User.FromIdentifier(sp.Item1.FullName);
@@ -1246,10 +1246,10 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 }
                             }
                             break;
-                        case SqlObjectActionEnum.Synch:
+                        case SqlObjectActionEnum.UpgradeDatabase:
                             Info("Applying {0}... ERROR! Cannot automatically update Users", sp.Item1.FullName);
                             throw new Exception("Cannot automatically update Users");
-                        case SqlObjectActionEnum.DropAndCreate:
+                        case SqlObjectActionEnum.DropObject:
                             if (ApplyDropScript(sp.Item1, SUBFOLDER_USER))
                             {
                                 newSp = (User)ExistingObjects.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -1263,7 +1263,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.Users);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.User);
                     }
                 }
                 catch (Exception ex)
@@ -1283,7 +1283,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
         {
             Info("========== Scripting Tables to Folder... ==========");
 
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.Tables).Select(x => new Tuple<Table, SqlObjectActionEnum>((Table)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.Table).Select(x => new Tuple<Table, SqlObjectActionEnum>((Table)x.Item1, x.Item2)).ToList())
             {
                 try
                 {
@@ -1291,7 +1291,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Add:
+                        case SqlObjectActionEnum.CreateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_TABLE, sp.Item1.ScriptCreate);
                             WritePermissionsScript(sp.Item1, SUBFOLDER_TABLE, sp.Item1.ScriptPermissions);
                             newSp = Table.FromIdentifier(sp.Item1.FullName);
@@ -1302,7 +1302,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Change:
+                        case SqlObjectActionEnum.UpdateScript:
                             WriteCreateScript(sp.Item1, SUBFOLDER_TABLE, sp.Item1.ScriptCreate);
                             WritePermissionsScript(sp.Item1, SUBFOLDER_TABLE, sp.Item1.ScriptPermissions);
                             newSp = (Table)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
@@ -1312,7 +1312,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 SynchObjectCallback(sp.Item1);
                             }
                             break;
-                        case SqlObjectActionEnum.Remove:
+                        case SqlObjectActionEnum.DeleteScript:
                             DeleteCreateScript(sp.Item1, SUBFOLDER_TABLE);
                             newSp = (Table)ExistingScripts.Single(x => x.Type == sp.Item1.Type && x.FullName.Equals(sp.Item1.FullName, StringComparison.CurrentCultureIgnoreCase));
                             ExistingScripts.Remove(newSp);
@@ -1324,7 +1324,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.Tables);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.Table);
                     }
                 }
                 catch (Exception ex)
@@ -1335,13 +1335,13 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
             Info("========== Upgrading Tables to Database... ==========");
 
-            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.Tables).Select(x => new Tuple<Table, SqlObjectActionEnum>((Table)x.Item1, x.Item2)).ToList())
+            foreach (var sp in Actions.Where(x => x.Item1.Type == SQLObject.SQLObjectType.Table).Select(x => new Tuple<Table, SqlObjectActionEnum>((Table)x.Item1, x.Item2)).ToList())
             {
                 try
                 {
                     switch (sp.Item2)
                     {
-                        case SqlObjectActionEnum.Upgrade:
+                        case SqlObjectActionEnum.CreateObject:
                             if (ApplyCreateScript(sp.Item1, SUBFOLDER_TABLE, sp.Item1.ScriptCreate))
                             {
                                 Table newSp = Table.FromIdentifier(sp.Item1.FullName);
@@ -1353,10 +1353,10 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                                 }
                             }
                             break;
-                        case SqlObjectActionEnum.Synch:
+                        case SqlObjectActionEnum.UpgradeDatabase:
                             Info("Applying {0}... ERROR! Cannot automatically update Tables", sp.Item1.FullName);
                             throw new Exception("Cannot automatically update Tables");
-                        case SqlObjectActionEnum.DropAndCreate:
+                        case SqlObjectActionEnum.DropObject:
                             // The thrown message says "update" while the log line says "drop".
                             // Both end up in the log.
                             Info("Applying {0}... ERROR! Cannot automatically drop Tables", sp.Item1.FullName);
@@ -1364,7 +1364,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     }
                     if (ObjectsTypeSynchedCallback != null)
                     {
-                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.Tables);
+                        ObjectsTypeSynchedCallback(SQLObject.SQLObjectType.Table);
                     }
                 }
                 catch (Exception ex)
@@ -1483,7 +1483,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
             {
                 // One connection serves all batches of this script. It is closed at the end, but
                 // not if Open or something before the loop throws.
-                conn = new SqlConnection(Credentials.ConnectionString);
+                conn = new SqlConnection(Database.ConnectionString);
                 conn.Open();
             }
 
@@ -1506,9 +1506,8 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                 Info(q.Trim() + (i == qs.Count ? "" : Environment.NewLine + "GO"));
                 if (DontApplyToSQL)
                 {
-                    // Appends the whole script once for each batch. A script with three batches
-                    // therefore appears three times in the change file.
-                    AppendToFile(changeFilePath, script.Script);
+                    // Appends each batch once, closed by its GO line.
+                    AppendToFile(changeFilePath, q.Trim() + Environment.NewLine + "GO");
                 }
                 else
                 {

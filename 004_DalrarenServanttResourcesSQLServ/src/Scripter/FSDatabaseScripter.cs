@@ -1,6 +1,5 @@
 using Dalraren.Common.IO;
 using Dalraren.SQLServer;
-using Dalraren.SQLServer.Scripter;
 using Dalraren.SQLServer.SQLObjects;
 using System;
 using System.Linq;

@@ -1,6 +1,5 @@
 using Dalraren.SQLServer;
 using Dalraren.SQLServer.SQLObjects;
-using Dalraren.SQLServer.SQLObjects.ExtendedProperty;
 using Alphaleonis.Win32.Filesystem;
 using System;
 using System.Collections.Generic;

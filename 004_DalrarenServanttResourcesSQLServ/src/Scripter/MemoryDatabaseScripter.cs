@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.IO;
 using Dalraren.SQLServer;
 using Dalraren.SQLServer.SQLObjects;
@@ -221,12 +222,14 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
         /// <summary>
         /// Writes the rollback script for one object, named by its type, to the scriptRollback
         /// path. An objectType that matches no case throws NotImplementedException, and nothing is
-        /// written or logged. The type is lower-cased before it is matched, and each case label is
-        /// one of the SUBFOLDER_ constants.
+        /// written or logged. The type is matched to one of the SUBFOLDER_ constants ignoring case.
         /// </summary>
         protected virtual void ExtractSpecifiedObjects(string objectType, string objectName, string scriptRollback, string scriptUpgrade)
         {
-            switch (objectType.ToLower())
+            // Matches the type to its folder constant ignoring case, as FSDatabaseScripter does.
+            string knownType = new[] { SUBFOLDER_STOREDPROCEDURE, SUBFOLDER_TRIGGER, SUBFOLDER_USERDEFINEDDATATYPE, SUBFOLDER_USERDEFINEDTABLETYPE, SUBFOLDER_USERDEFINEDFUNCTION, SUBFOLDER_VIEW }
+                .FirstOrDefault(t => string.Equals(t, objectType, StringComparison.OrdinalIgnoreCase)) ?? objectType;
+            switch (knownType)
             {
                 case SUBFOLDER_STOREDPROCEDURE:
                     {

@@ -79,6 +79,8 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter {
             ReadTriggers();
             // Read the user defined functions:
             ReadUserDefinedFunctions();
+            ReadUserDefinedDataTypes();
+            ReadUserDefinedTableTypes();
             // Read the users:
             ReadUsers();
             // Read the database roles:

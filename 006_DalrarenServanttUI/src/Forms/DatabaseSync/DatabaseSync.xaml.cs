@@ -711,7 +711,7 @@ namespace Dalraren.Servantt.UI.Forms.DatabaseSync
                     (db, selected) => new Tuple<SQLObject, SqlObjectActionEnum>(db, selected.UpdateFolderAction));
 
                 var dropFromDbToDb = this.DatabaseObjects.Join(this.synchedTreeView.Nodes.Where(x => x.CanUpdateDatabaseAction && x.UpdateDatabase && x.IsVisible &&
-                 x.UpdateDatabaseAction == SqlObjectActionEnum.Drop),
+                 x.UpdateDatabaseAction == SqlObjectActionEnum.DropObject),
                     db => new { db.Type, Name = db.FullName },
                     selected => new { selected.Type, selected.Name },
                     (db, selected) => new Tuple<SQLObject, SqlObjectActionEnum>(db, selected.UpdateDatabaseAction));
@@ -722,7 +722,7 @@ namespace Dalraren.Servantt.UI.Forms.DatabaseSync
                     (fs, selected) => new Tuple<SQLObject, SqlObjectActionEnum>(fs, selected.UpdateDatabaseAction));
 
                 var createInFsToFs = this.FileSystemObjects.Join(this.synchedTreeView.Nodes.Where(x => x.CanUpdateFolderAction && x.UpdateFolder && x.IsVisible &&
-                 x.UpdateFolderAction == SqlObjectActionEnum.Delete),
+                 x.UpdateFolderAction == SqlObjectActionEnum.DeleteScript),
                    fs => new { fs.Type, Name = fs.FullName },
                    selected => new { selected.Type, selected.Name },
                    (fs, selected) => new Tuple<SQLObject, SqlObjectActionEnum>(fs, selected.UpdateFolderAction));

@@ -62,7 +62,7 @@ namespace Dalraren.Servantt.UI.Forms.DatabaseSync
             // A row is visible only when its object type is ticked in the main window, and it is
             // not Identical unless identical items are shown. Types not listed here keep their
             // previous visibility.
-            Nodes.Where(x => x.Type == SQLObject.SQLObjectType.Role).ToList().ForEach(x => x.IsVisible = chkScriptRoles2 && ((x.Status != DatabaseSyncItem.StatusEnum.Identical) || chkShowIdentical2));
+            Nodes.Where(x => x.Type == SQLObject.SQLObjectType.DatabaseRole).ToList().ForEach(x => x.IsVisible = chkScriptRoles2 && ((x.Status != DatabaseSyncItem.StatusEnum.Identical) || chkShowIdentical2));
             Nodes.Where(x => x.Type == SQLObject.SQLObjectType.DDLTrigger).ToList().ForEach(x => x.IsVisible = chkScriptDDLTriggers2 && ((x.Status != DatabaseSyncItem.StatusEnum.Identical) || chkShowIdentical2));
             Nodes.Where(x => x.Type == SQLObject.SQLObjectType.Schema).ToList().ForEach(x => x.IsVisible = chkScriptSchemas2 && ((x.Status != DatabaseSyncItem.StatusEnum.Identical) || chkShowIdentical2));
             Nodes.Where(x => x.Type == SQLObject.SQLObjectType.StoredProcedure).ToList().ForEach(x => x.IsVisible = chkScriptProcedures2 && ((x.Status != DatabaseSyncItem.StatusEnum.Identical) || chkShowIdentical2));
