@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
@@ -678,16 +678,12 @@ namespace Dalraren.Controls.ConnectionDialogs
 			}
 		}
 
-
-
-
-	}
-
     [Obfuscation(Exclude=false, Feature="-rename")]
 	public class SQLServerConnection
 	{
 		public SQLServerCredentials Credential { get; set; }
 		public IEnumerable<string> Databases { get; set; }
+	}
 	}
 
 }
