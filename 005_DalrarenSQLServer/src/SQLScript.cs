@@ -134,11 +134,6 @@ namespace Dalraren.SQLServer
         {
         }
 
-        public override string ToString()
-        {
-            return Script;
-        }
-
         static string BlankCommentsAndLiterals(string text)
         {
             var result = new StringBuilder(text);
