@@ -16,7 +16,23 @@ namespace Dalraren.Servantt.Common
             Git = 6,
             FileServerFolder = 7,
             FileServerFile = 8,
-            FileServerDrive = 9
+            FileServerDrive = 9,
+
+            // The names the explorers and their icons use for the same kinds, and the kinds only
+            // they have.
+            AS = ServanttFolder,
+            FileSystemPhysical = ServanttFolder,
+            Host = MyComputer,
+            Folder = FileServerFolder,
+            FileSystemFolder = FileServerFolder,
+            PhysicalFolder = FileServerDrive,
+            FileSystemDrive = FileServerDrive,
+            Txt = FileServerFile,
+            File = FileServerFile,
+            DatabaseServer = 10,
+            VirtualRootNetwork = 11,
+            VirtualRootForms = 12,
+            VirtualRootProjects = 13
         }
 
         /// <summary>
@@ -36,7 +52,28 @@ namespace Dalraren.Servantt.Common
             FileServerFolder = 6,
             FileServerFile = 7,
             SqlServerFolder = 8,
-            SqlServerObject = 9            
+            SqlServerObject = 9,
+
+            // The names the explorers and their icons use for the same kinds, and the kinds only
+            // they have.
+            Domain = ServanttFolder,
+            Host = WindowsServer,
+            Repository = FileServer,
+            MapFolder = FileServer,
+            IIS = IISWebsite,
+            Database = SqlServer,
+            DatabaseServer = SqlServer,
+            FileSystemFolder = FileServerFolder,
+            PhysicalFile = FileServerFile,
+            File = FileServerFile,
+            WebFolder = IISLogicalFolder,
+            WebServer = 13,
+            WebFile = 14,
+            VSTS = 15,
+            VirtualRootFileSystem = 16,
+            VirtualRootSQLServer = 17,
+            VirtualRootSQLServerRegistered = 18,
+            FileSystemDrive = 19
         }
     }
 }

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using Dalraren.Servantt.Common.WebServiceDTO;
 using System.Windows.Media.Imaging;
-using Dalraren.Servantt.Common.Enums;
+using static Dalraren.Servantt.Common.Enums;
 
 namespace Dalraren.Servantt.UI.Forms
 {

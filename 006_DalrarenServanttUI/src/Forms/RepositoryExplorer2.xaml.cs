@@ -40,7 +40,7 @@ namespace Dalraren.Servantt.UI.Forms
         /// <summary>
         /// Default root, used when the control is created from XAML with no arguments.
         /// </summary>
-        public RepositoryExplorer2() : this(new RepositoryExplorerNode { Name = "My Organization", RepositoryID = 1, RepositoryTypeID = (int)Dalraren.Servantt.Common.Constants.Repository.RepositoryTypeEnum.AS })
+        public RepositoryExplorer2() : this(new RepositoryExplorerNode { Name = "My Organization", RepositoryID = 1, RepositoryTypeID = (int)Dalraren.Servantt.Common.Enums.RepositoryTypeEnum.AS })
         {
 
         }
@@ -173,11 +173,11 @@ namespace Dalraren.Servantt.UI.Forms
                 IEnumerable<RepositoryExplorerNode> resources = null;
                 switch (sr.RepositoryTypeID)
                 {
-                    case (int)Dalraren.Servantt.Common.Constants.Repository.RepositoryTypeEnum.Host:
+                    case (int)Dalraren.Servantt.Common.Enums.RepositoryTypeEnum.Host:
                         resources = GetDrives(sr);
                         break;
-                    case (int)Dalraren.Servantt.Common.Constants.Repository.RepositoryTypeEnum.Folder:
-                    case (int)Dalraren.Servantt.Common.Constants.Repository.RepositoryTypeEnum.PhysicalFolder:
+                    case (int)Dalraren.Servantt.Common.Enums.RepositoryTypeEnum.Folder:
+                    case (int)Dalraren.Servantt.Common.Enums.RepositoryTypeEnum.PhysicalFolder:
                         resources = GetFilesAndFolders(sr);
                         break;
                     default:
@@ -189,20 +189,20 @@ namespace Dalraren.Servantt.UI.Forms
                 {
                     // Filters are lazy Where clauses, applied when the loop below enumerates them.
                     if (DontShowFiles)
-                        resources = resources.Where(x => x.RepositoryTypeID != (int)Dalraren.Servantt.Common.Constants.Repository.RepositoryTypeEnum.Txt);
+                        resources = resources.Where(x => x.RepositoryTypeID != (int)Dalraren.Servantt.Common.Enums.RepositoryTypeEnum.Txt);
                     if (DontShowFolders)
-                        resources = resources.Where(x => x.RepositoryTypeID != (int)Dalraren.Servantt.Common.Constants.Repository.RepositoryTypeEnum.Folder);
+                        resources = resources.Where(x => x.RepositoryTypeID != (int)Dalraren.Servantt.Common.Enums.RepositoryTypeEnum.Folder);
 
                     foreach (var res in resources)
                     {
                         var t = new RepositoryExplorerTreeViewViewModel(res);
                         // Files get no placeholder, so they show no expand arrow.
-                        if (res.RepositoryTypeID != (int)Dalraren.Servantt.Common.Constants.Repository.RepositoryTypeEnum.Txt)
+                        if (res.RepositoryTypeID != (int)Dalraren.Servantt.Common.Enums.RepositoryTypeEnum.Txt)
                         {
                             // Folders lose the placeholder only when both files and folders are
                             // hidden, because nothing could then appear under them.
-                            if (!DontShowFiles || !DontShowFolders || (res.RepositoryTypeID != (int)Dalraren.Servantt.Common.Constants.Repository.RepositoryTypeEnum.Folder &&
-                            res.RepositoryTypeID != (int)Dalraren.Servantt.Common.Constants.Repository.RepositoryTypeEnum.PhysicalFolder))
+                            if (!DontShowFiles || !DontShowFolders || (res.RepositoryTypeID != (int)Dalraren.Servantt.Common.Enums.RepositoryTypeEnum.Folder &&
+                            res.RepositoryTypeID != (int)Dalraren.Servantt.Common.Enums.RepositoryTypeEnum.PhysicalFolder))
                                 t.AddChildren(dummyNode);
                         }
                         childs.Add(t);
@@ -231,7 +231,7 @@ namespace Dalraren.Servantt.UI.Forms
                     childs.Add(new RepositoryExplorerNode()
                     {
                         Name = folder,
-                        RepositoryTypeID = (int)Dalraren.Servantt.Common.Constants.Repository.RepositoryTypeEnum.PhysicalFolder,
+                        RepositoryTypeID = (int)Dalraren.Servantt.Common.Enums.RepositoryTypeEnum.PhysicalFolder,
                         RelativePhysicalPath = folder,
                         ClosestPhysicalRepositoryID = parent.RepositoryID
                     });
@@ -261,7 +261,7 @@ namespace Dalraren.Servantt.UI.Forms
                     childs.Add(new RepositoryExplorerNode()
                     {
                         Name = folder,
-                        RepositoryTypeID = (int)Dalraren.Servantt.Common.Constants.Repository.RepositoryTypeEnum.Folder,
+                        RepositoryTypeID = (int)Dalraren.Servantt.Common.Enums.RepositoryTypeEnum.Folder,
                         RelativePhysicalPath = Path.Combine(path, folder),
                         ClosestPhysicalRepositoryID = parent.ClosestPhysicalRepositoryID
                     });
@@ -271,7 +271,7 @@ namespace Dalraren.Servantt.UI.Forms
                     childs.Add(new RepositoryExplorerNode()
                     {
                         Name = file,
-                        RepositoryTypeID = (int)Dalraren.Servantt.Common.Constants.Repository.RepositoryTypeEnum.Txt,
+                        RepositoryTypeID = (int)Dalraren.Servantt.Common.Enums.RepositoryTypeEnum.Txt,
                         RelativePhysicalPath = Path.Combine(path, file),
                         ClosestPhysicalRepositoryID = parent.ClosestPhysicalRepositoryID
                     });

@@ -7,14 +7,11 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Shapes;
-using Dalraren.Controls.TriStateTreeView;
 using Dalraren.Servantt.Common.WebServiceDTO;
 using Dalraren.Servantt.UI.WebServices;
-using Dalraren.Common.Extensions;
 using System.Collections.ObjectModel;
 using DevExpress.Xpf.Grid;
-using DevExpress.Xpf.Grid.TreeList;
-using Dalraren.Servantt.Common.Enums;
+using static Dalraren.Servantt.Common.Enums;
 using DevExpress.Xpf.Bars;
 using Dalraren.Servantt.Resources.SQLServer.Scripter.Desktop;
 

@@ -1,5 +1,4 @@
 using Dalraren.Servantt.Common;
-using Dalraren.Servantt.Common.Extensions;
 using Dalraren.Servantt.Common.Resources.WebServers;
 using Dalraren.Servantt.Data.Model;
 using Dalraren.Servantt.UI.WebServices;

@@ -1,7 +1,6 @@
 using Dalraren.Servantt.Common.WebServiceDTO;
 using Dalraren.Servantt.UI.WebServices;
 using DevExpress.Xpf.Grid;
-using DevExpress.Xpf.Grid.TreeList;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,7 +41,7 @@ namespace Dalraren.Servantt.UI.Forms
         /// <summary>
         /// Default root, used by the parameterless XAML constructor.
         /// </summary>
-        public ServerExplorer3() : this(new ServerExplorerNode { Name = "My Organization", ServerResourceID = 1, ServerResourceTypeID = (int)Dalraren.Servantt.Common.Constants.Resources.ResourceTypeEnum.Domain })
+        public ServerExplorer3() : this(new ServerExplorerNode { Name = "My Organization", ServerResourceID = 1, ServerResourceTypeID = (int)Dalraren.Servantt.Common.Enums.ServerResourceTypeEnum.Domain })
         {
 
         }
@@ -142,7 +141,7 @@ namespace Dalraren.Servantt.UI.Forms
                             TreeListNode newNode = new TreeListNode(ch);
                             // File types get no expand button; every other type shows one until it
                             // is opened.
-                            if (ch.Tag.ServerResourceTypeID == (int)Common.Constants.Resources.ResourceTypeEnum.WebFile || ch.Tag.ServerResourceTypeID == (int)Common.Constants.Resources.ResourceTypeEnum.PhysicalFile)
+                            if (ch.Tag.ServerResourceTypeID == (int)Common.Enums.ServerResourceTypeEnum.WebFile || ch.Tag.ServerResourceTypeID == (int)Common.Enums.ServerResourceTypeEnum.PhysicalFile)
                                 newNode.IsExpandButtonVisible = DevExpress.Utils.DefaultBoolean.False;
                             else
                                 newNode.IsExpandButtonVisible = DevExpress.Utils.DefaultBoolean.True;
@@ -219,30 +218,30 @@ namespace Dalraren.Servantt.UI.Forms
                 IEnumerable<ServerExplorerNode> resources;
                 switch (sr.ServerResourceTypeID)
                 {
-                    case (int)Common.Constants.Resources.ResourceTypeEnum.WebFolder:
-                    case (int)Common.Constants.Resources.ResourceTypeEnum.Host:
-                    case (int)Common.Constants.Resources.ResourceTypeEnum.Database:
-                    case (int)Common.Constants.Resources.ResourceTypeEnum.IIS:
-                    case (int)Common.Constants.Resources.ResourceTypeEnum.Domain:
-                    case (int)Common.Constants.Resources.ResourceTypeEnum.Repository:
-                    case (int)Common.Constants.Resources.ResourceTypeEnum.WebServer:
-                    case (int)Common.Constants.Resources.ResourceTypeEnum.VSTS:
+                    case (int)Common.Enums.ServerResourceTypeEnum.WebFolder:
+                    case (int)Common.Enums.ServerResourceTypeEnum.Host:
+                    case (int)Common.Enums.ServerResourceTypeEnum.Database:
+                    case (int)Common.Enums.ServerResourceTypeEnum.IIS:
+                    case (int)Common.Enums.ServerResourceTypeEnum.Domain:
+                    case (int)Common.Enums.ServerResourceTypeEnum.Repository:
+                    case (int)Common.Enums.ServerResourceTypeEnum.WebServer:
+                    case (int)Common.Enums.ServerResourceTypeEnum.VSTS:
                         // Filters are lazy; the service result is enumerated once in the loop
                         // below.
                         resources = await new ServerResourceService2().GetResourcesAsync(sr);
                         if (DontShowFiles)
-                            resources = resources.Where(x => x.ServerResourceTypeID != (int)Common.Constants.Resources.ResourceTypeEnum.WebFile);
+                            resources = resources.Where(x => x.ServerResourceTypeID != (int)Common.Enums.ServerResourceTypeEnum.WebFile);
                         if (DontShowFolders)
-                            resources = resources.Where(x => x.ServerResourceTypeID != (int)Common.Constants.Resources.ResourceTypeEnum.WebFolder);
+                            resources = resources.Where(x => x.ServerResourceTypeID != (int)Common.Enums.ServerResourceTypeEnum.WebFolder);
 
                         foreach (var res in resources)
                         {
                             var t = new ServerExplorerTreeViewViewModel(res);
-                            if (res.ServerResourceTypeID != (int)Common.Constants.Resources.ResourceTypeEnum.WebFile && res.ServerResourceTypeID != (int)Common.Constants.Resources.ResourceTypeEnum.PhysicalFile)
+                            if (res.ServerResourceTypeID != (int)Common.Enums.ServerResourceTypeEnum.WebFile && res.ServerResourceTypeID != (int)Common.Enums.ServerResourceTypeEnum.PhysicalFile)
                             {
                                 // Web folders drop the placeholder only when both files and
                                 // folders are hidden.
-                                if (!DontShowFiles || !DontShowFolders || res.ServerResourceTypeID != (int)Common.Constants.Resources.ResourceTypeEnum.WebFolder)
+                                if (!DontShowFiles || !DontShowFolders || res.ServerResourceTypeID != (int)Common.Enums.ServerResourceTypeEnum.WebFolder)
                                     t.AddChildren(dummyNode);
                             }
                             childs.Add(t);

@@ -11,21 +11,14 @@ using Dalraren.Servantt.Resources.SQLServer.Scripter;
 using Dalraren.Servantt.Resources.SQLServer.Scripter.Desktop;
 using System.Data;
 using System.Collections.ObjectModel;
-using Dalraren.Servantt.UI.Forms.DatabaseSync.Controls;
 using System.IO;
 using Dalraren.Controls;
 using System.Collections.Specialized;
 using System.Windows.Controls.Primitives;
 using Telerik.Windows.Controls;
-using DevExpress.Utils;
-using DevExpress.Xpf.Editors.Settings;
-using Dalraren.Servantt.UI.Forms.DatabaseSync.Controls.DatabaseSyncGrid;
-using DevExpress.Xpf.Grid;
-using DevExpress.Xpf.Grid.LookUp;
 using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
-using DevExpress.Data;
 using Trigger = Dalraren.SQLServer.SQLObjects.Trigger;
 
 namespace Dalraren.Servantt.UI.Forms.DatabaseSync
@@ -909,6 +902,10 @@ namespace Dalraren.Servantt.UI.Forms.DatabaseSync
                     return ((DatabaseRole)obj).ScriptCreate;
                 case SQLObject.SQLObjectType.User:
                     return ((User)obj).ScriptCreate;
+                case SQLObject.SQLObjectType.UserDefinedDataType:
+                    return ((UserDefinedDataType)obj).ScriptCreate;
+                case SQLObject.SQLObjectType.UserDefinedTableType:
+                    return ((UserDefinedTableType)obj).ScriptCreate;
             }
 
             return null;

@@ -1,6 +1,3 @@
-using Dalraren.Common.Data.Models;
-using Dalraren.Servantt.Data;
-using Dalraren.SQLServer.SmoClassProxies;
 using System.Windows;
 using System.Windows.Controls;
 
