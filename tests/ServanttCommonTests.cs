@@ -15,6 +15,7 @@ using Xunit;
 
 namespace Dalraren.Tests
 {
+    [Collection("Port 50380")]
     public class ServanttCommonTests
     {
         [Fact]
