@@ -289,7 +289,12 @@ namespace Telerik.Windows.Controls
     {
         public RadGridView()
         {
-            FilterDescriptors.CollectionChanged += (s, e) => Items.Filter = item => FilterDescriptors.All(x => x.Matches(item));
+            FilterDescriptors.CollectionChanged += (s, e) =>
+            {
+                // A view in the middle of an edit cannot be filtered again.
+                CommitEdit(DataGridEditingUnit.Row, true);
+                Items.Filter = item => FilterDescriptors.All(x => x.Matches(item));
+            };
         }
 
         public ObservableCollection<FilterDescriptor> FilterDescriptors { get; } = new ObservableCollection<FilterDescriptor>();
