@@ -121,7 +121,7 @@ namespace Telerik.Windows.Controls
             element.PreviewMouseRightButtonDown += (s, args) => menu.clickedElement = args.OriginalSource as DependencyObject;
             element.ContextMenuOpening += (s, args) =>
             {
-                var opening = new RadRoutedEventArgs();
+                var opening = new RadRoutedEventArgs { RoutedEvent = args.RoutedEvent };
                 menu.Opening?.Invoke(menu, opening);
                 args.Handled = opening.Handled;
             };
@@ -149,16 +149,20 @@ namespace Telerik.Windows.Controls
         protected override void OnClick()
         {
             base.OnClick();
-            Click?.Invoke(this, new RadRoutedEventArgs());
+            Click?.Invoke(this, new RadRoutedEventArgs { RoutedEvent = ClickEvent });
         }
     }
 
     /// <summary>
-    /// Split containers dock to their InitialPosition; those without one and the DocumentHost share
-    /// the space left in the middle. Close is raised when the user closes a pane.
+    /// Split containers dock to their InitialPosition with a fixed width (left) or height (bottom);
+    /// those without one and the DocumentHost share the space left in the middle. Close is raised
+    /// when the user closes a pane.
     /// </summary>
     public class RadDocking : DockPanel
     {
+        public static readonly RoutedEvent CloseEvent = EventManager.RegisterRoutedEvent(
+            "Close", RoutingStrategy.Bubble, typeof(EventHandler<StateChangeEventArgs>), typeof(RadDocking));
+
         public object DocumentHost { get; set; }
 
         public event EventHandler<StateChangeEventArgs> Close;
@@ -169,14 +173,23 @@ namespace Telerik.Windows.Controls
             var middle = new UniformGrid { Rows = 1 };
             foreach (var element in Children.OfType<UIElement>().ToList())
             {
-                var position = (element as RadSplitContainer)?.InitialPosition;
+                var container = element as RadSplitContainer;
+                var position = container?.InitialPosition;
                 if (position == null)
                 {
                     Children.Remove(element);
                     middle.Children.Add(element);
                 }
+                else if (position == DockState.DockedLeft)
+                {
+                    SetDock(container, Dock.Left);
+                    container.Width = 250;
+                }
                 else
-                    SetDock(element, position == DockState.DockedLeft ? Dock.Left : Dock.Bottom);
+                {
+                    SetDock(container, Dock.Bottom);
+                    container.Height = 200;
+                }
             }
             if (DocumentHost is UIElement host)
                 middle.Children.Add(host);
@@ -376,6 +389,7 @@ namespace Telerik.Windows.Controls.Docking
     public class StateChangeEventArgs : RoutedEventArgs
     {
         public StateChangeEventArgs(IEnumerable<RadPane> panes)
+            : base(RadDocking.CloseEvent)
         {
             Panes = panes;
         }

@@ -966,9 +966,8 @@ namespace Dalraren.Servantt.UI.Forms.DatabaseSync
                 gridItem.Status = DatabaseSyncItem.StatusEnum.Identical;
 
                 // Reached when the object has left both lists, for example after a drop followed
-                // by a folder delete. Nodes is changed here without going through the dispatcher,
-                // so this path relies on its caller's thread.
-                this.synchedTreeView.Nodes.Remove(gridItem);
+                // by a folder delete. Nodes is bound to the grid, so it is changed on the UI thread.
+                Application.Current.Dispatcher.Invoke(new Action(() => this.synchedTreeView.Nodes.Remove(gridItem)));
             }
         }
 
