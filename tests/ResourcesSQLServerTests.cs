@@ -154,25 +154,51 @@ namespace Dalraren.Tests
         }
 
         [Fact]
-        public void PreviousScriptsGiveEachObjectItsStatus()
+        public void ConsoleStartRunsTheObjectList()
         {
-            string folder = NewFolder();
-            Write(folder, "Tables", "[dbo].[Kept].sql", "CREATE TABLE [dbo].[Kept]([Id] int)");
-            Write(folder, "Views", "[dbo].[Changed].sql", "CREATE VIEW [dbo].[Changed] AS SELECT 1 AS A");
-            Write(folder, "Stored Procedures", "[dbo].[Gone].sql", "CREATE PROCEDURE [dbo].[Gone] AS SELECT 1");
+            string list = Path.Combine(NewFolder(), "objects.txt");
+            File.WriteAllText(list, "Tables [dbo].[Orders] rollback.sql");
+
+            // Only procedures, triggers, functions and views are extracted: a table throws before the server is asked.
+            Assert.Throws<NotImplementedException>(() => new ConsoleFSDatabaseScripter(new[] { "/server", "srv", "/login", "sa", "/password", "pw", "/database", "Shop", "/SqlObjects", list }));
+        }
+
+        static List<Dalraren.Servantt.Resources.SQLServer.SMOScript.SQLObject> ScriptingRun(string folder, params string[][] written)
+        {
             foreach (var file in Directory.GetFiles(folder, "*.sql", SearchOption.AllDirectories))
                 File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(-1));
             var previous = ExistingObjects.ReadScripts(folder);
             var since = DateTime.UtcNow.AddMinutes(-1);
-            Write(folder, "Tables", "[dbo].[Kept].sql", "CREATE TABLE [dbo].[Kept]([Id] int)");
-            Write(folder, "Views", "[dbo].[Changed].sql", "CREATE VIEW [dbo].[Changed] AS SELECT 2 AS A");
-            Write(folder, "Functions", "[dbo].[New].sql", "CREATE FUNCTION [dbo].[New]() RETURNS int AS BEGIN RETURN 1 END");
-
+            foreach (var script in written)
+                Write(folder, script[0], script[1], script[2]);
             var objects = new List<Dalraren.Servantt.Resources.SQLServer.SMOScript.SQLObject>();
             ExistingObjects.LoadPreviouslyExistingObjects(objects, folder, previous, since);
+            return objects;
+        }
 
+        [Fact]
+        public void PreviousScriptsGiveEachObjectItsStatusOnce()
+        {
+            string folder = NewFolder();
+            Write(folder, "Tables", "[dbo].[Kept].sql", "CREATE TABLE [dbo].[Kept]([Id] int)");
+            Write(folder, "Tables", "notes.sql", "-- notes");
+            Write(folder, "Views", "[dbo].[Changed].sql", "CREATE VIEW [dbo].[Changed] AS SELECT 1 AS A");
+            Write(folder, "Stored Procedures", "[dbo].[Gone].sql", "CREATE PROCEDURE [dbo].[Gone] AS SELECT 1");
+            Write(folder, "Stored Procedures", "[dbo].[Gone].Permissions.sql", "GRANT EXECUTE ON [dbo].[Gone] TO [app]");
+            Write(folder, "Users", "[app].sql", "CREATE USER [app] WITHOUT LOGIN");
+            var run = new[]
+            {
+                new[] { "Tables", "[dbo].[Kept].sql", "CREATE TABLE [dbo].[Kept]([Id] int)" },
+                new[] { "Views", "[dbo].[Changed].sql", "CREATE VIEW [dbo].[Changed] AS SELECT 2 AS A" },
+                new[] { "Stored Procedures", "[dbo].[Stays].sql", "CREATE PROCEDURE [dbo].[Stays] AS SELECT 2" },
+                new[] { "Functions", "[dbo].[New].sql", "CREATE FUNCTION [dbo].[New]() RETURNS int AS BEGIN RETURN 1 END" },
+            };
+
+            var objects = ScriptingRun(folder, run);
+
+            // notes.sql is no object, and the users were not scripted this run.
             var byFile = objects.ToDictionary(x => x.LocalFilePath);
-            Assert.Equal(4, objects.Count);
+            Assert.Equal(new[] { "[dbo].[Changed].sql", "[dbo].[Gone].sql", "[dbo].[Kept].sql", "[dbo].[New].sql", "[dbo].[Stays].sql" }, byFile.Keys.OrderBy(x => x, StringComparer.Ordinal));
             Assert.Equal(SQLObjectStatus.Unmodified, byFile["[dbo].[Kept].sql"].ObjectStatus);
             var changed = byFile["[dbo].[Changed].sql"];
             Assert.Equal(new object[] { SQLObjectStatus.Modified, SQLObjectType.View, "CREATE VIEW [dbo].[Changed] AS SELECT 2 AS A", "CREATE VIEW [dbo].[Changed] AS SELECT 1 AS A" },
@@ -183,6 +209,11 @@ namespace Dalraren.Tests
             var added = byFile["[dbo].[New].sql"];
             Assert.Equal(new object[] { SQLObjectStatus.Added, "CREATE FUNCTION [dbo].[New]() RETURNS int AS BEGIN RETURN 1 END", null, new UserDefinedFunction("New", "dbo").DropScript() },
                 new object[] { added.ObjectStatus, added.CreateScript, added.PreviousCreateScript, added.DropScript });
+
+            // Once reported, the deleted object's scripts are gone, so the same run again reports nothing.
+            ExistingObjects.RemoveDeletedScripts(objects);
+            Assert.Equal(new[] { "[dbo].[Stays].sql" }, Directory.GetFiles(Path.Combine(folder, "Stored Procedures")).Select(Path.GetFileName));
+            Assert.All(ScriptingRun(folder, run), x => Assert.Equal(SQLObjectStatus.Unmodified, x.ObjectStatus));
         }
     }
 }

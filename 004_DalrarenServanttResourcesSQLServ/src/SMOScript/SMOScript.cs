@@ -321,6 +321,7 @@ ALTER TABLE [{0}].[{1}]
                     currentDowngradeFileContents = System.IO.File.ReadAllText(downgradeFile.FullName);
                 }
                 System.IO.File.WriteAllText(downgradeFile.FullName, rollbackScript.ToString() + currentDowngradeFileContents);
+                SQLObjects.RemoveDeletedScripts();
             }
 
             // Waits for Enter before the process ends, so an unattended run blocks here.

@@ -82,11 +82,14 @@ namespace Dalraren.Servantt.Resources.SQLServer.SMOScript
         /// Compares the scripts outputPath held before the run (previousScripts) with those the
         /// run wrote since scriptedSince: a script the run wrote is Added when it is new, else
         /// Modified or Unmodified by its text; a previous script the run did not write again is
-        /// Deleted.
+        /// Deleted when the run scripted its kind (wrote into its folder). A file whose name is no
+        /// identifier of its kind is no object script.
         /// </summary>
         public static void LoadPreviouslyExistingObjects(this List<SQLObject> list, string outputPath, Dictionary<string, string> previousScripts, DateTime scriptedSince)
         {
-            foreach (var file in ObjectScripts(outputPath))
+            var files = ObjectScripts(outputPath).ToList();
+            var scriptedKinds = new HashSet<string>(files.Where(x => x.LastWriteTimeUtc >= scriptedSince).Select(x => x.Directory.Name));
+            foreach (var file in files.Where(x => scriptedKinds.Contains(x.Directory.Name)))
             {
                 string previous;
                 bool existed = previousScripts.TryGetValue(file.FullName, out previous);
@@ -102,9 +105,22 @@ namespace Dalraren.Servantt.Resources.SQLServer.SMOScript
                 }
                 catch (FormatException)
                 {
-                    // A file whose name is no identifier keeps the placeholder.
+                    continue;
                 }
                 list.Add(obj);
+            }
+        }
+
+        /// <summary>
+        /// Removes the scripts of the Deleted objects, with their .Permissions.sql, once they are
+        /// reported, so that a later run does not report them again.
+        /// </summary>
+        public static void RemoveDeletedScripts(this List<SQLObject> list)
+        {
+            foreach (var obj in list.Where(x => x.ObjectStatus == SQLObjectStatus.Deleted))
+            {
+                File.Delete(obj.FullFilePath);
+                File.Delete(Path.ChangeExtension(obj.FullFilePath, ".Permissions.sql"));
             }
         }
     }

@@ -18,7 +18,8 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
         /// <summary>
         /// Builds everything from the arguments or from console prompts. The database is asked for
-        /// separately only when the credentials resolve to master.
+        /// separately only when the credentials resolve to master. The extraction switches then
+        /// run, and end the process when they are given.
         /// </summary>
         public ConsoleFSDatabaseScripter(string[] args) : base(null, null)
         {
@@ -30,6 +31,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
             }
             Database.Credentials = Credentials;
             OutputPath = GetOutputPathFromCommandLineOrCurrentPath();
+            RunFromCommandLineOrConsole();
         }
 
         /// <summary>

@@ -270,8 +270,8 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
 			// Reorder columns because SMO mess it up
 			if( ReorderTableColumns != null ) {
-				// Columns are reordered only when a ReorderTableColumns delegate is set. The
-				// delegate itself is not called; ReorderColumns applies a fixed order.
+				// Columns are reordered only when a ReorderTableColumns delegate is set, and the
+				// delegate's order is the one written.
 				ReorderColumns( obj, obj2 );
 			}
 
@@ -543,6 +543,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 					}
 				}
 			} );
+			orderedColumns = ReorderTableColumns( orderedColumns );
 
 			// Resort the table columns as we need.
 			var orderedColumnRows = new List<string>();
