@@ -26,6 +26,14 @@ namespace Dalraren.Tests
         }
 
         [Fact]
+        public void StartFindsTheMainWindowPage()
+        {
+            // App.xaml's StartupUri, MainWindow.xaml, is looked up at the assembly root.
+            using (var reader = new System.Resources.ResourceReader(typeof(DatabaseSyncItem).Assembly.GetManifestResourceStream("Servantt.g.resources")))
+                Assert.Contains("mainwindow.baml", reader.Cast<System.Collections.DictionaryEntry>().Select(x => (string)x.Key));
+        }
+
+        [Fact]
         public void CompareRowActionsFollowItsStatus()
         {
             var row = new DatabaseSyncItem(Kind.View, "[dbo].[V]", DatabaseSyncItem.InitialLocation.Database);
