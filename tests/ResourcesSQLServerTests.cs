@@ -136,8 +136,18 @@ namespace Dalraren.Tests
             Assert.Equal("Data Source=srv;User ID=sa;Password=pw;TrustServerCertificate=True;Database=Shop", fromCommandLine.Database.ConnectionString);
 
             var input = Console.In;
+            var output = Console.Out;
             try
             {
+                // The password given on the command line is not printed.
+                var printed = new StringWriter();
+                Console.SetOut(printed);
+                var withLogin = new ConsoleMemoryDatabaseScripter(new[] { "/server", "srv", "/login", "sa", "/password", "pw", "/database", "Shop" });
+                Console.SetOut(output);
+                Assert.Contains("Password=*****", printed.ToString());
+                Assert.DoesNotContain("Password=pw", printed.ToString());
+                Assert.Contains("Password=pw", withLogin.Database.ConnectionString);
+
                 Console.SetIn(new StringReader("srv\n\n"));
                 var fromConsole = new ConsoleMemoryDatabaseScripter(new[] { "/database", "Shop" });
                 Assert.Equal("Data Source=srv;Integrated Security=True;TrustServerCertificate=True;Database=Shop", fromConsole.Database.ConnectionString);
@@ -150,6 +160,7 @@ namespace Dalraren.Tests
             finally
             {
                 Console.SetIn(input);
+                Console.SetOut(output);
             }
         }
 

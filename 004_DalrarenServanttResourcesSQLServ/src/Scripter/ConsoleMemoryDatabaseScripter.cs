@@ -61,9 +61,12 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
             // constructor asks for another one.
             Database = SQLServerDatabase.GetFromCommandLine(Args, sqlServer) ?? new SQLServerDatabase(sqlServer, "master");
 
-            // The full connection string, login included, is echoed to the console.
-            string connection = credentials.ConnectionString;
-            Console.WriteLine("String de Conexão: " + connection);
+            // The connection string is echoed with its password masked; the returned credentials
+            // keep the real one.
+            System.Data.SqlClient.SqlConnectionStringBuilder connection = new System.Data.SqlClient.SqlConnectionStringBuilder(credentials.ConnectionString);
+            if (!string.IsNullOrEmpty(connection.Password))
+                connection.Password = "*****";
+            Console.WriteLine("String de Conexão: " + connection.ConnectionString);
 
             return credentials;
         }
