@@ -45,15 +45,15 @@ drop table [aleluia]][]
 'John', 'O''malley''s'
 'John''Doe'");
 
-            // Leaves out audit tables whose names begin with "Audit_" plus an ignored schema, so
-            // ignoring a schema also drops its audit copies.
+            // Leaves out audit tables named "Audit_" + table + an ignored schema, so ignoring a
+            // schema also drops its audit copies.
             scripter.ShouldScriptObject = delegate (SqlSmoObject obj)
             {
                 if (obj is Table)
                 {
                     Table t = (Table)obj;
                     string tableName = t.Name;
-                    if (t.Schema.ToUpper() == "AUDIT" && scripter.IgnoredSchemas.Any(ignoredSchema => (tableName.StartsWith("Audit_" + ignoredSchema))))
+                    if (t.Schema.ToUpper() == "AUDIT" && scripter.IgnoredSchemas.Any(ignoredSchema => (tableName.StartsWith("Audit_") && tableName.EndsWith(ignoredSchema))))
                         return false;
                     return true;
 
@@ -85,7 +85,7 @@ drop table [aleluia]][]
                 List<string> auditColumns = new string[] { "AuditStartDate", "AuditEndDate", "AuditInsertUpdate", "AuditInsertUpdateUserID", "AuditInsertUpdateUsername", "AuditInsertUpdateTransactionGUID", "AuditDeleteUserID", "AuditDeleteUsername", "AuditDeleteTransactionGUID" }.ToList();
                 // Column order: current primary key first, then columns that exist in the source
                 // table ahead of new ones, then the source table's primary key, then the audit
-                // columns in list order, then by name.
+                // columns in list order, then the other columns by name.
                 columns.Sort(delegate (Column x, Column y)
                 {
                     if (x.InPrimaryKey && !y.InPrimaryKey)
@@ -114,11 +114,12 @@ drop table [aleluia]][]
 
                     int xIndex = auditColumns.IndexOf(x.Name);
                     int yIndex = auditColumns.IndexOf(y.Name);
-                    // Two audit columns follow the list order; in every other case the names are
-                    // compared, so plain columns and audit columns are sorted by name against each
-                    // other.
+                    // Two audit columns follow the list order, an audit column goes before a plain
+                    // one, and two plain columns are compared by name.
                     if (xIndex > -1 && yIndex > -1)
-                        return (xIndex > yIndex) ? 1 : -1;
+                        return xIndex.CompareTo(yIndex);
+                    if (xIndex > -1 || yIndex > -1)
+                        return (xIndex > -1) ? -1 : 1;
                     return x.Name.CompareTo(y.Name);
                 });
 

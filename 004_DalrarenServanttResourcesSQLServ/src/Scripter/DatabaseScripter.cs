@@ -41,8 +41,8 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
             get
             {
                 // Connects lazily on first use. A connection that does not report Success throws
-                // here instead of returning null.
-                if (_explorer == null && Connect() != SQLServerDatabaseExplorer.ConnectResult.Success)
+                // here instead of returning null, and so does every later use of it.
+                if ((_explorer == null ? Connect() : _connectionStatus) != SQLServerDatabaseExplorer.ConnectResult.Success)
                     throw new Exception("Could not connect to SQL Server");
                 return _explorer;
             }
@@ -416,8 +416,8 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
             Result = new DatabaseScriptResult(false);
 
             // Holds pairs of scripted object and SMO object from the batch preloads. ScriptTables
-            // and ScriptViews look up their cached scripts here. The list is never cleared, so a
-            // second preload adds duplicates.
+            // and ScriptViews look up their cached scripts here. ScriptAllSQLObjects empties it
+            // first, so a second run does not add duplicates.
             PreloadedCachedScripts = new List<Tuple<SQLObject, SqlSmoObject>>();
         }
 
@@ -449,6 +449,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
         public virtual void ScriptAllSQLObjects()
         {
             Info("========== Reading All SQL Objects... ==========");
+            PreloadedCachedScripts.Clear();
 
             // Tables are preloaded in one batch, and then the scripter's single-step load is
             // switched off. ScriptTables then scripts each table individually while reusing the
@@ -639,9 +640,8 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                 if (smoTable.DateLastModified >= DateLimit) continue;
 
                 // Reuses the scripts cached by BatchScriptTables for a table with the same name
-                // and schema, compared case-sensitively. SingleOrDefault throws if the cache holds
-                // two matches, and that exception is caught below and logged as an error for this
-                // table.
+                // and schema, compared case-sensitively. The cache holds one match at most, since
+                // each run empties it before preloading.
                 var obj = PreloadedCachedScripts.SingleOrDefault(x => 
                 x.Item2 is Microsoft.SqlServer.Management.Smo.Table && ((Microsoft.SqlServer.Management.Smo.Table)x.Item2).Name == smoTable.Name && 
                 ((Microsoft.SqlServer.Management.Smo.Table)x.Item2).Schema == smoTable.Schema);
@@ -696,8 +696,8 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
         List<Tuple<SQLObject, SqlSmoObject>> PreloadedCachedScripts;
 
         /// <summary>
-        /// Runs the scripter's batch, caches every result, and then merges the extra create scripts
-        /// it produced into the cached tables. It returns the same list that was cached.
+        /// Runs the scripter's batch, merges the extra create scripts it produced into its tables,
+        /// and then caches every result. It returns the same list that was cached.
         /// </summary>
         protected virtual IEnumerable<Tuple<SQLObject, SqlSmoObject>> ScriptBatch(SQLObjectScripter scripter, List<SqlSmoObject> objects)
         {
@@ -705,8 +705,6 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
             var createScripts = new List<SQLScript>();
             var result = scripter.ScriptBatch(objects, createScripts).ToList();
-            foreach (var el in result)
-                PreloadedCachedScripts.Add(el);
 
             foreach (var createScript in createScripts)
             {
@@ -725,7 +723,8 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     var column = regexAddDefault.Groups["Column"].Value;
                     // Matches the table by object name and schema, ignoring case. Single throws
                     // when the ADD DEFAULT names a table absent from the batch result, and the
-                    // caller swallows that exception, so the rest of the preload is lost.
+                    // caller swallows that exception, so nothing of the batch is cached and each
+                    // table is scripted on its own.
                     var objData = result.Single(x => x.Item1 is Table && ((Table)x.Item1).ObjectName.ToLower() ==  name.ToLower() && ((Table)x.Item1).Schema.ToLower() == schema.ToLower());
 
                     // Finds the one create block whose scripts all carry classification 100 and
@@ -746,7 +745,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     var columnHeaderIndex2 = columnHeaderIndex;
                     // Advances while the next line is still tab-indented. For "CREATE TABLE",
                     // "\t[A] int,", "\t[B] int", ")" the range starts at 1 and ends at 2.
-                    while (list.Count >= columnHeaderIndex2 && list[columnHeaderIndex2+1].StartsWith("\t"))
+                    while (list.Count > columnHeaderIndex2 + 1 && list[columnHeaderIndex2+1].StartsWith("\t"))
                     {
                         columnHeaderIndex2++;
                     }
@@ -814,6 +813,8 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                 }
             }
 
+            foreach (var el in result)
+                PreloadedCachedScripts.Add(el);
             return result;
         }
 
@@ -1454,9 +1455,9 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
         protected virtual SQLScript ScriptRollback(Dalraren.SQLServer.SQLObjects.Trigger obj, out bool exists)
         {
-            // Triggers are found through their parent table. The table indexer must return a table
-            // before Triggers can be read.
-            var smo = Explorer.db.Tables[obj.TableName, obj.Schema].Triggers[obj.ObjectName];
+            // Triggers are found through their parent table; a missing table means a missing
+            // trigger.
+            var smo = Explorer.db.Tables[obj.TableName, obj.Schema]?.Triggers[obj.ObjectName];
             if (smo == null)
             {
                 Info("Object not found {0}: generating DROP", obj.FullName);

@@ -76,11 +76,11 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                         try
                         {
                             // Only table parsing is guarded: a script that fails to parse is
-                            // skipped silently, so a malformed table file simply drops out of the
+                            // reported and skipped, so a malformed table file drops out of the
                             // results instead of stopping the whole read.
                             table = Table.FromScript(new SQLScript(fileContent), tableFile.Name.Substring(0, tableFile.Name.Length - 4));
                         }
-                        catch (Exception) { }
+                        catch (Exception e) { Info("ERROR on " + tableFile.Name + ": " + e.Message); }
 
                         // A null here means the parse threw; such files yield nothing.
                         if (table != null)
