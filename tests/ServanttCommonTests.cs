@@ -41,7 +41,7 @@ namespace Dalraren.Tests
             Assert.Equal(0.67M, MachineIdentifier.Match(new List<string> { "a", "b", "c" }, new List<string> { "a", "b" }));
             Assert.Equal(0M, MachineIdentifier.Match(new List<string> { "a" }, null));
             Assert.Equal(1M, MachineIdentifier.Match(new List<string> { "a", "a" }, new List<string> { "a", "a" }));
-            Assert.Throws<DivideByZeroException>(() => MachineIdentifier.Match(new List<string>(), new List<string>()));
+            Assert.Equal(1M, MachineIdentifier.Match(new List<string>(), new List<string>()));
         }
 
         [Fact]
@@ -58,6 +58,8 @@ namespace Dalraren.Tests
             };
             Assert.True(make("pc", "disk4").Equals(make("pc", "other")));
             Assert.False(make("pc", "disk4").Equals(make("PC", "disk4")));
+            // Equal identifiers find each other in a set.
+            Assert.Contains(make("pc", "other"), new HashSet<MachineIdentifier> { make("pc", "disk4") });
         }
 
         [Fact]

@@ -50,8 +50,11 @@ namespace Dalraren.Servantt.Common
             if (identifiers1 == null || identifiers2 == null)
                 return 0.0M;
 
+            // Two empty lists are alike, as two nulls are.
+            if (identifiers1.Count == 0 && identifiers2.Count == 0)
+                return 1.0M;
+
             decimal ans = +0.0M;
-            // Two empty lists make max zero and the division below throws DivideByZeroException.
             decimal max = (decimal)Math.Max(identifiers1.Count, identifiers2.Count);
             decimal mod = 1.0M / max;
             foreach (string h1 in identifiers1)
@@ -106,12 +109,13 @@ namespace Dalraren.Servantt.Common
             return machineName == 1.0M && cpu > 0.6M && motherBoard > 0.6M && adapter > 0.6M && volume > 0.6M && windows > 0.6M;
         }
         /// <summary>
-        /// Combines list reference hashes, so two instances that Equals accepts can hash
-        /// differently.
+        /// Equals accepts instances whose lists all differ (even the machine names may differ in
+        /// repeated entries), so no list gives a hash that every equal pair shares: all instances
+        /// hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return CPUIdentifiers.GetHashCode() ^ MachineNameIdentifiers.GetHashCode() ^ MotherBoardIdentifiers.GetHashCode() ^ NetworkAdapterIdentifiers.GetHashCode() ^ VolumeInfoIdentifiers.GetHashCode() ^ WindowsIdentifiers.GetHashCode();
+            return 0;
         }
     }
 }

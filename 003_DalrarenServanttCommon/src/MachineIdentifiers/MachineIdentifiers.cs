@@ -141,7 +141,9 @@ namespace Dalraren.Servantt.Common.MachineIdentifiers
                 searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMedia");
             }
 
-            foreach (ManagementObject wmi_HD in searcher.Get())
+            using (searcher)
+            using (ManagementObjectCollection disks = searcher.Get())
+            foreach (ManagementObject wmi_HD in disks)
             {
                 try
                 {
@@ -171,9 +173,10 @@ namespace Dalraren.Servantt.Common.MachineIdentifiers
             Guid guid = Guid.Empty;
             // Without the registry value the list holds the all-zero Guid string, so such machines
             // match each other here.
-            if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography") != null && Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography").GetValue("MachineGuid") != null)
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
             {
-                guid = new Guid(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography").GetValue("MachineGuid").ToString());
+                if (key != null && key.GetValue("MachineGuid") != null)
+                    guid = new Guid(key.GetValue("MachineGuid").ToString());
             }
             return new List<string>() { guid.ToString() };
         }

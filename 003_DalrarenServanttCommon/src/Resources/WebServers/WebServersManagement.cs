@@ -2,6 +2,7 @@ using Microsoft.Web.Administration;
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
+using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace Dalraren.Servantt.Common.Resources.WebServers
@@ -113,9 +114,10 @@ namespace Dalraren.Servantt.Common.Resources.WebServers
 
                     }
 
-                    // Throws when a site has no root application or no virtual directory.
+                    // A site with no root application or no virtual directory prints no path.
+                    var root = site.Applications.FirstOrDefault(a => a.Path == "/");
                     System.Console.WriteLine(site.Name + " , " + site.Id + " , " + site.State +
-                                      " , " + site.Applications["/"].VirtualDirectories[0].PhysicalPath);
+                                      " , " + (root != null && root.VirtualDirectories.Count > 0 ? root.VirtualDirectories[0].PhysicalPath : ""));
 
 
                 }
