@@ -56,10 +56,10 @@ namespace Dalraren.Tests
                 "IF  EXISTS (SELECT * FROM sys.database_principals WHERE name = N'app')\nDROP USER app");
             yield return row("[dbo].[Phone]", (s, n) => UserDefinedDataType.FromScript(s, n), UserDefinedDataType.FromIdentifier,
                 "CREATE TYPE [dbo].[Phone] FROM [varchar](20) NULL" + GO, null, "ALTER TYPE [dbo].[Phone] FROM [varchar](20) NULL" + GO,
-                "IF  EXISTS (SELECT * FROM sys.types WHERE name = N'Phone' AND is_user_defined=1)\nDROP TYPE Phone");
+                "IF  EXISTS (SELECT * FROM sys.types WHERE name = N'Phone' AND is_user_defined=1)\nDROP TYPE [dbo].[Phone]");
             yield return row("[dbo].[Lines]", (s, n) => UserDefinedTableType.FromScript(s, n), UserDefinedTableType.FromIdentifier,
                 "CREATE TYPE [dbo].[Lines] AS TABLE(\r\n\t[Id] [int] NULL\r\n)" + GO, null, "ALTER TYPE [dbo].[Lines] AS TABLE(\r\n\t[Id] [int] NULL\r\n)" + GO,
-                "IF  EXISTS (SELECT * FROM sys.types WHERE name = N'Lines' AND is_user_defined=1)\nDROP TYPE Lines");
+                "IF  EXISTS (SELECT * FROM sys.types WHERE name = N'Lines' AND is_user_defined=1)\nDROP TYPE [dbo].[Lines]");
         }
 
         [Theory]
@@ -95,10 +95,32 @@ namespace Dalraren.Tests
             var procedure = new StoredProcedure("P", "dbo");
             var reported = new List<string>();
             procedure.UnknownBlock += (sender, e) => reported.Add(e.Script);
-            procedure.ParseBlocks(Parts("SET ANSI_NULLS ON", "CREATE PROCEDURE [dbo].[P] AS SELECT 1", "GRANT EXECUTE ON [dbo].[P] TO [app]", "PRINT 'left'"));
+            const string property = "EXEC sys.sp_addextendedproperty @name=N'MS_Description', @value=N'x'";
+            procedure.ParseBlocks(Parts("SET ANSI_NULLS ON", "CREATE PROCEDURE [dbo].[P] AS SELECT 1", "GRANT EXECUTE ON [dbo].[P] TO [app]", property, "PRINT 'left'"));
             Assert.Equal(new[] { "PRINT 'left'" }, reported);
-            Assert.Equal("SET ANSI_NULLS ON" + GO + "CREATE PROCEDURE [dbo].[P] AS SELECT 1" + GO, procedure.ScriptCreate.Script);
+            Assert.Equal("SET ANSI_NULLS ON" + GO + "CREATE PROCEDURE [dbo].[P] AS SELECT 1" + GO + property + GO, procedure.ScriptCreate.Script);
             Assert.Equal("GRANT EXECUTE ON [dbo].[P] TO [app]" + GO, procedure.ScriptPermissions.Script);
+            Assert.Equal(property + GO, procedure.ScriptExtendedProperties.Script);
+
+            // A role keeps its settings and permissions around its CREATE.
+            var role = new DatabaseRole("readers");
+            role.ParseBlocks(Parts("SET ANSI_NULLS ON", "CREATE ROLE [readers]", "GRANT SELECT ON SCHEMA::[dbo] TO [readers]"));
+            Assert.Equal("SET ANSI_NULLS ON" + GO + "CREATE ROLE [readers]" + GO + "GRANT SELECT ON SCHEMA::[dbo] TO [readers]" + GO, role.ScriptCreate.Script);
+
+            // The other kinds keep an extended property too.
+            foreach (var kind in new[]
+            {
+                Tuple.Create<dynamic, string>(new UserDefinedFunction("F", "dbo"), "CREATE FUNCTION [dbo].[F]() RETURNS int AS BEGIN RETURN 1 END"),
+                Tuple.Create<dynamic, string>(new UserDefinedDataType("Phone", "dbo"), "CREATE TYPE [dbo].[Phone] FROM [varchar](20) NULL"),
+                Tuple.Create<dynamic, string>(new UserDefinedTableType("Lines", "dbo"), "CREATE TYPE [dbo].[Lines] AS TABLE([Id] int)"),
+                Tuple.Create<dynamic, string>(new User("app"), "CREATE USER [app] WITHOUT LOGIN"),
+                Tuple.Create<dynamic, string>(new Schema("Sales"), "CREATE SCHEMA [Sales]"),
+                Tuple.Create<dynamic, string>(new DDLTrigger("Audit"), "CREATE TRIGGER [Audit] ON DATABASE FOR CREATE_TABLE AS SELECT 1"),
+            })
+            {
+                kind.Item1.ParseBlocks(Parts(kind.Item2, property));
+                Assert.Equal(kind.Item2 + GO + property + GO, ((SQLScript)kind.Item1.ScriptCreate).Script);
+            }
         }
 
         const string CreateT = "CREATE TABLE [dbo].[T](\r\n\t[Id] [int] NOT NULL,\r\n\t[Name] [varchar](10) NULL\r\n) ON [PRIMARY]";
@@ -144,6 +166,12 @@ namespace Dalraren.Tests
             Assert.Equal("DENY SELECT ON [dbo].[V] TO [guest]" + GO, view.ScriptPermissions.Script);
             Assert.Equal(Description + GO, view.ScriptExtendedProperties.Script);
             Assert.Equal(index + GO, view.ScriptForeignKeysAndIndexes.Script);
+
+            // The batch split returns the view with its permissions, and hands its index on.
+            var postCreate = new List<SQLScript>();
+            var blocks = new View(null, null).ParseBlocksUntilEndOfFirstTable(Parts("SET ANSI_NULLS ON", create, "DENY SELECT ON [dbo].[V] TO [guest]", Description, index), postCreate);
+            Assert.Equal(new[] { "SET ANSI_NULLS ON", create, "DENY SELECT ON [dbo].[V] TO [guest]", Description }, blocks.Select(x => x.Script));
+            Assert.Equal(new[] { index }, postCreate.Select(x => x.Script));
         }
 
         [Fact]

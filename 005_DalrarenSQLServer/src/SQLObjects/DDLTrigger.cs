@@ -52,6 +52,7 @@ namespace Dalraren.SQLServer.SQLObjects
         public override int ClassifyScript(string script)
         {
             if (script.StartsWith("SET ")) return 1;
+            if (script.StartsWith("EXEC ")) return 13;
             if (SQLScript.regex_CREATE_DDL_TRIGGER2.IsMatch(script.Trim())) return 100;
             else if (SQLScript.regex_ENABLE_DDL_TRIGGER2.IsMatch(script.Trim()))
                 return 23;

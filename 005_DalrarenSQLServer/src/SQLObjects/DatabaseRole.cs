@@ -62,8 +62,9 @@ namespace Dalraren.SQLServer.SQLObjects
             var setBlocks = new List<List<SQLScript.ClassifiedScript>>();
             var permissioningBlocks = new List<List<SQLScript.ClassifiedScript>>();
 
+            Extract(x => x == 1, scriptParts, setBlocks);
             Extract(x => x == 100, scriptParts, createObjectBlocks);
-            while (Extract(x => x == 13, scriptParts, createObjectBlocks)) ;
+            while (Extract(x => x == 13, scriptParts, createObjectBlocks) || Extract(x => x == 12, scriptParts, permissioningBlocks)) ;
             var count = scriptParts.Count;
 
             var props = createObjectBlocks.Where(x => x.All(y => y.Classification == 13) && x.Count > 0);

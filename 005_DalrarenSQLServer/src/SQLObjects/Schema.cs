@@ -146,6 +146,10 @@ namespace Dalraren.SQLServer.SQLObjects
             {
                 return (int)BlockClassification.permissions;
             }
+            else if (script.StartsWith("EXEC "))
+            {
+                return (int)BlockClassification.extended_properties;
+            }
             else if (SQLScript.regex_CREATE_SCHEMA2.IsMatch(script.Trim()))
             {
                 return (int)BlockClassification.create_or_alter_object;

@@ -146,6 +146,10 @@ namespace Dalraren.SQLServer.SQLObjects
             {
                 return 12;
             }
+            else if (script.StartsWith("EXEC "))
+            {
+                return 13;
+            }
             else if (SQLScript.regex_CREATE_PROCEDURE2.IsMatch(script.Trim()))
             {
                 return 100;

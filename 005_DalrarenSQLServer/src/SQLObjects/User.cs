@@ -75,10 +75,11 @@ namespace Dalraren.SQLServer.SQLObjects
         #region Functions - Use in building filename, search and replace, etc.
         public override int ClassifyScript(string script)
         {
-            // Only the start of the raw block is tested, so leading whitespace sends SET, GRANT
-            // and DENY blocks on to the regex or to Unknown.
+            // Only the start of the raw block is tested, so leading whitespace sends SET, GRANT,
+            // DENY and EXEC blocks on to the regex or to Unknown.
             if (script.StartsWith("SET ")) return (int)ScriptPartType.Misc;
             if (script.StartsWith("GRANT ") || script.StartsWith("DENY ")) return (int)ScriptPartType.Permissions;
+            if (script.StartsWith("EXEC ")) return (int)ScriptPartType.ExtendedProperty;
             if (SQLScript.regex_CREATE_USER2.IsMatch(script.Trim())) return (int)ScriptPartType.MainObjectCreate;
 
             // Catch-all

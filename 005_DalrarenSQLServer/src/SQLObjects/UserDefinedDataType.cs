@@ -118,6 +118,9 @@ namespace Dalraren.SQLServer.SQLObjects
             if (script.StartsWith("GRANT ") || script.StartsWith("DENY "))
                 return (int)UserDefinedDataType.ScriptParts.PERMISSION;
 
+            if (script.StartsWith("EXEC "))
+                return (int)UserDefinedDataType.ScriptParts.EXTENDEDPROPERTY;
+
             if (SQLScript.regex_CREATE_TYPE.IsMatch(script.Trim()))
                 return (int)UserDefinedDataType.ScriptParts.CREATE_TYPE;
 
@@ -173,9 +176,9 @@ namespace Dalraren.SQLServer.SQLObjects
 
         public override string DropScript()
         {
-            // FullSQLName fills both placeholders, so the sys.types name filter and the DROP TYPE
-            // target get the same text.
-            return String.Format("IF  EXISTS (SELECT * FROM sys.types WHERE name = N'{0}' AND is_user_defined=1)\nDROP TYPE {0}", FullSQLName);
+            // The sys.types name filter takes the bare name (FullSQLName), and DROP TYPE the name
+            // with its schema.
+            return String.Format("IF  EXISTS (SELECT * FROM sys.types WHERE name = N'{0}' AND is_user_defined=1)\nDROP TYPE {1}", FullSQLName, FullName);
         }
     }
 }

@@ -95,6 +95,9 @@ namespace Dalraren.SQLServer.SQLObjects
             if (script.StartsWith("GRANT ") || script.StartsWith("DENY "))
                 return (int)SQLScript.ScriptClassificationEnum.Permission;
 
+            if (script.StartsWith("EXEC "))
+                return (int)SQLScript.ScriptClassificationEnum.ExtendedProperty;
+
             if (SQLScript.regex_CREATE_FUNCTION2.IsMatch(script.Trim()))
                 return (int)SQLScript.ScriptClassificationEnum.CreateFunction;
 

@@ -234,6 +234,7 @@ namespace Dalraren.SQLServer.SQLObjects
 				while (Extract(x => x == (int)SQLScript.ScriptClassification.Extended_properties, scriptParts, blocksCreate)
 					|| Extract(x => x == (int)SQLScript.ScriptClassification.Permissions, scriptParts, blocksCreate)
 					|| Extract(x => x == (int)SQLScript.ScriptClassification.Foreign_keys_and_indexes, scriptParts, blocksINDEXES));
+				postCreateScripts.AddRange(blocksINDEXES.SelectMany(x => x.ToList()).Select(x => x.Script));
 
 				var permissions = blocksCreate
 					.Where(x => x.All(y => y.Classification == (int)SQLScript.ScriptClassification.Permissions) && x.Count > 0);
@@ -248,7 +249,7 @@ namespace Dalraren.SQLServer.SQLObjects
 
 				scriptParts2.AddRange(blocksSET.SelectMany(x => x.ToList()).Select(x => x.Script));
 				scriptParts2.Add(blocksCreate.Where(x => x.All(y => y.Classification == (int)SQLScript.ScriptClassification.CREATE_VIEW) && x.Count > 0).Single().Single().Script);
-                scriptParts2.AddRange(blocksGRANT.SelectMany(x => x.ToList()).Select(x => x.Script));
+                scriptParts2.AddRange(permissions.SelectMany(x => x.ToList()).Select(x => x.Script));
 				scriptParts2.AddRange(extendeds.SelectMany(x => x.ToList()).Select(x => x.Script));
                 break;
 			}
