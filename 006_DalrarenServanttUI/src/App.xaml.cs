@@ -44,6 +44,10 @@ namespace Dalraren.Servantt.UI
 
         private void Current_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
+            // The handler is registered for both the application and its dispatcher, which raise
+            // the same exception; the second call finds it handled and shows nothing.
+            if (e.Handled)
+                return;
             // Marking it handled keeps the application running after the message instead of
             // letting WPF shut it down.
             e.Handled = true;

@@ -485,7 +485,7 @@ namespace Dalraren.Servantt.UI
                         IsIntegratedAuthentication = x.Credential.IsIntegratedAuthentication,
                         Login = x.Credential.IsIntegratedAuthentication ? null : x.Credential.Login,
                         Password = x.Credential.IsIntegratedAuthentication ? null : EncryptPassword(x.Credential.Password),
-                        Databases = x.Databases?.Select(y => new Database128()
+                        Databases = (x.Databases ?? new string[0]).Select(y => new Database128()
                         {
                             DatabaseName = y,
                             LastFolder = null
@@ -494,8 +494,7 @@ namespace Dalraren.Servantt.UI
 
                     foreach (var connection in config.Connections)
                     {
-                        // A connection with no databases has a null Databases list here
-                        // (x.Databases?.Select), and iterating it would throw.
+                        // A connection with no databases has an empty Databases list here.
                         foreach (var db in connection.Databases)
                         {
                             if (connections != null)
@@ -688,9 +687,9 @@ namespace Dalraren.Servantt.UI
                 loadedConfig = (ConnectionsConfiguration128)((object)manager.Load());
                 if (loadedConfig != null)
                 {
-                    //We go a test to see if it's the correct version
-                    var files = loadedConfig.Connections.SelectMany(x => x.Databases).Count();
-                    if (files > 0)
+                    // The last layout tried: taken whenever it holds a connections list, also
+                    // when its connections list no databases.
+                    if (loadedConfig.Connections != null)
                     {
                         return loadedConfig;
                     }
@@ -701,8 +700,8 @@ namespace Dalraren.Servantt.UI
                 MessageBox.Show("Error checking Connections.xml for version 1.28", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
-            // Reached when both layouts failed or held no databases. The empty list returned here
-            // lets callers keep going without null checks.
+            // Reached when both layouts failed. The empty list returned here lets callers keep
+            // going without null checks.
             MessageBox.Show("Invalid Connections.xml: " + manager.FullPath, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             loadedConfig = new ConnectionsConfiguration128();
             loadedConfig.Connections = new List<ConnectionItem128>();

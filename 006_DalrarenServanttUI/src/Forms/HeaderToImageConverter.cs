@@ -77,9 +77,8 @@ namespace Dalraren.Servantt.UI.Forms
                         case RepositoryTypeEnum.VirtualRootForms:
                         case RepositoryTypeEnum.VirtualRootProjects:
 
-                            // Virtual roots throw, so binding such a node to this converter fails
-                            // rather than showing an icon.
-                            throw new NotSupportedException();
+                            // Virtual roots have no icon of their own.
+                            return null;
                         default:
                             return null;
                     }

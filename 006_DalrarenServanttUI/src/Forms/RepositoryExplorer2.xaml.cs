@@ -77,10 +77,12 @@ namespace Dalraren.Servantt.UI.Forms
 
             nodes.Clear();
             var roots = new List<RepositoryExplorerTreeViewViewModel>();
-            // The loop only ends once every item has found its parent; an item whose parent never
-            // arrives keeps it spinning.
-            while (resources.Count > 0)
+            // The loop ends once every item has found its parent, or when a pass places none: an
+            // item whose parent never arrives is left out.
+            int count = -1;
+            while (resources.Count > 0 && resources.Count != count)
             {
+                count = resources.Count;
                 // Goes from the end so removing the current item does not shift the ones not yet
                 // visited.
                 for (int index = resources.Count - 1; index >= 0; index--)
@@ -97,8 +99,8 @@ namespace Dalraren.Servantt.UI.Forms
                     }
                     else
                     {
-                        // SingleOrDefault throws if two placed nodes share the same RepositoryID.
-                        var parent = roots.SingleOrDefault(x => x.Tag.RepositoryID == sr.ParentRepositoryID);
+                        // Two placed nodes sharing a RepositoryID: the first one placed takes the child.
+                        var parent = roots.FirstOrDefault(x => x.Tag.RepositoryID == sr.ParentRepositoryID);
                         if (parent != null)
                         {
                             var t2 = new RepositoryExplorerTreeViewViewModel(sr);

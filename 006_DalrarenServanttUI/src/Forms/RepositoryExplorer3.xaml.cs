@@ -99,9 +99,12 @@ namespace Dalraren.Servantt.UI.Forms
 
             List<RepositoryExplorerTreeViewViewModel> haveRiders = new List<RepositoryExplorerTreeViewViewModel>();
             // Repeats passes until every resource is placed, since a child may come before its
-            // parent in the list. A resource whose parent is never in the list is never removed,
-            // so the loop does not end.
-            while (resources.Count > 0)
+            // parent in the list. A pass that places none ends the loop: a resource whose parent
+            // is never in the list is left out.
+            int count = -1;
+            while (resources.Count > 0 && resources.Count != count)
+            {
+                count = resources.Count;
                 for (int i = resources.Count - 1; i >= 0; i--)
                 {
                     var resource = resources[i];
@@ -114,8 +117,8 @@ namespace Dalraren.Servantt.UI.Forms
                     }
                     else
                     {
-                        // SingleOrDefault throws if two placed nodes share a RepositoryID.
-                        var existing = haveRiders.SingleOrDefault(x => x.Tag.RepositoryID == resource.ParentRepositoryID);
+                        // Two placed nodes sharing a RepositoryID: the first one placed takes the child.
+                        var existing = haveRiders.FirstOrDefault(x => x.Tag.RepositoryID == resource.ParentRepositoryID);
                         if (existing != null)
                         {
                             var newItem = new RepositoryExplorerTreeViewViewModel(resource);
@@ -129,6 +132,7 @@ namespace Dalraren.Servantt.UI.Forms
                         }
                     }
                 }
+            }
         }
 
         /// <summary>
@@ -146,34 +150,39 @@ namespace Dalraren.Servantt.UI.Forms
                 if (nodeViewModel == null) return;
                 if (!nodeViewModel.ChildsLoaded)
                 {
-                    // Batches the clear and the node additions into one grid refresh.
+                    // Batches the clear and the node additions into one grid refresh, closed even
+                    // when the fetch throws.
                     this.treeList.BeginDataUpdate();
-
-                    var childs = await Expand(nodeViewModel);
-                    if (childs != null)
+                    try
                     {
-                        nodeViewModel.Children.Clear();
-                        foreach (var child in childs)
+                        var childs = await Expand(nodeViewModel);
+                        if (childs != null)
                         {
-                            var newNode = new TreeListNode(child);
-                            if (child.Tag.RepositoryTypeID == (int)RepositoryTypeEnum.File)
-                                newNode.IsExpandButtonVisible = DevExpress.Utils.DefaultBoolean.False;
-                            else
-                                newNode.IsExpandButtonVisible = DevExpress.Utils.DefaultBoolean.True;
-                            // Nodes are added to the grid node directly as well as being wrapped,
-                            // because the view derives children through the Children path.
-                            e.Node.Nodes.Add(newNode);
+                            nodeViewModel.Children.Clear();
+                            foreach (var child in childs)
+                            {
+                                var newNode = new TreeListNode(child);
+                                if (child.Tag.RepositoryTypeID == (int)RepositoryTypeEnum.File)
+                                    newNode.IsExpandButtonVisible = DevExpress.Utils.DefaultBoolean.False;
+                                else
+                                    newNode.IsExpandButtonVisible = DevExpress.Utils.DefaultBoolean.True;
+                                // Nodes are added to the grid node directly as well as being wrapped,
+                                // because the view derives children through the Children path.
+                                e.Node.Nodes.Add(newNode);
+                            }
+
+                            // An empty result hides the expand button so the node no longer looks
+                            // expandable.
+                            if (childs.Count == 0)
+                                e.Node.IsExpandButtonVisible = DevExpress.Utils.DefaultBoolean.False;
+
+                            nodeViewModel.ChildsLoaded = true;
                         }
-
-                        // An empty result hides the expand button so the node no longer looks
-                        // expandable.
-                        if (childs.Count == 0)
-                            e.Node.IsExpandButtonVisible = DevExpress.Utils.DefaultBoolean.False;
-
-                        nodeViewModel.ChildsLoaded = true;
                     }
-
-                    this.treeList.EndDataUpdate();
+                    finally
+                    {
+                        this.treeList.EndDataUpdate();
+                    }
                 }
             }
             finally
@@ -222,7 +231,7 @@ namespace Dalraren.Servantt.UI.Forms
         /// <summary>
         /// Chooses the data source by node type: the local machine for drives and folders, the
         /// repository service for everything else. Returns an empty list when the node is already
-        /// loaded and an empty list when a source returns null.
+        /// loaded, and null when a source returns null, so the node stays unloaded.
         /// </summary>
         private async Task<List<RepositoryExplorerTreeViewViewModel>> Expand(RepositoryExplorerTreeViewViewModel node)
         {
@@ -275,7 +284,7 @@ namespace Dalraren.Servantt.UI.Forms
                         childs.Add(childNode);
                     }
                 }
-                return childs;
+                return res == null ? null : childs;
             }
 
             return childs;

@@ -122,12 +122,13 @@ namespace Dalraren.Servantt.UI.Forms
 
         /// <summary>
         /// Direct children are entries with exactly one more backslash than currentFolder that
-        /// start with it. For "C:\a" (one backslash), "C:\a\b" matches but "C:\a\b\c" does not.
+        /// start with it and a backslash. For "C:\a" (one backslash), "C:\a\b" matches but
+        /// "C:\a\b\c" and "C:\ab\c" do not.
         /// </summary>
         void ExpandFolder(TreeViewItem item, List<string> folders, string currentFolder)
         {
             int level = currentFolder.Count(y => y == '\\');
-            foreach (var sr in folders.Where(x => x.Count(y => y == '\\') == level + 1 && x.StartsWith(currentFolder)))
+            foreach (var sr in folders.Where(x => x.Count(y => y == '\\') == level + 1 && x.StartsWith(currentFolder + "\\")))
             {
                 string headerText = sr;
                 var subitem = new TreeViewItem();

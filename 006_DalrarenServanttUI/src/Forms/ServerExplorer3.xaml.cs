@@ -67,8 +67,8 @@ namespace Dalraren.Servantt.UI.Forms
         }
 
         /// <summary>
-        /// Same bottom-up build as in the repository pane: the loop ends only when every resource
-        /// has its parent already placed.
+        /// Same bottom-up build as in the repository pane: the loop ends when every resource has
+        /// its parent already placed, or when a pass places none.
         /// </summary>
         async void EarlyLoad()
         {
@@ -77,8 +77,10 @@ namespace Dalraren.Servantt.UI.Forms
 
             nodes.Clear();
             var roots = new List<ServerExplorerTreeViewViewModel>();
-            while (resources.Count > 0)
+            int count = -1;
+            while (resources.Count > 0 && resources.Count != count)
             {
+                count = resources.Count;
                 // Goes backwards so that removing an item does not skip the next one.
                 for (int index = resources.Count - 1; index >= 0; index--)
                 {
@@ -94,9 +96,9 @@ namespace Dalraren.Servantt.UI.Forms
                     }
                     else
                     {
-                        // SingleOrDefault throws if two placed nodes share the same
-                        // ServerResourceID.
-                        var parent = roots.SingleOrDefault(x => x.Tag.ServerResourceID == sr.ParentResourceID);
+                        // Two placed nodes sharing a ServerResourceID: the first one placed takes
+                        // the child.
+                        var parent = roots.FirstOrDefault(x => x.Tag.ServerResourceID == sr.ParentResourceID);
                         if (parent != null)
                         {
                             var t2 = new ServerExplorerTreeViewViewModel(sr);
@@ -128,36 +130,41 @@ namespace Dalraren.Servantt.UI.Forms
 
                 if (vm != null && !vm.ChildsLoaded)
                 {
-                    // If Expand throws, EndDataUpdate is not reached and the batch is never
-                    // closed.
+                    // The batch is closed even when Expand throws.
                     treeList.BeginDataUpdate();
-                    var result = await Expand(vm);
-                    if (result != null)
+                    try
                     {
-                        vm.Children.Clear();
-
-                        foreach (var ch in result)
+                        var result = await Expand(vm);
+                        if (result != null)
                         {
-                            TreeListNode newNode = new TreeListNode(ch);
-                            // File types get no expand button; every other type shows one until it
-                            // is opened.
-                            if (ch.Tag.ServerResourceTypeID == (int)Common.Enums.ServerResourceTypeEnum.WebFile || ch.Tag.ServerResourceTypeID == (int)Common.Enums.ServerResourceTypeEnum.PhysicalFile)
-                                newNode.IsExpandButtonVisible = DevExpress.Utils.DefaultBoolean.False;
-                            else
-                                newNode.IsExpandButtonVisible = DevExpress.Utils.DefaultBoolean.True;
-                            e.Node.Nodes.Add(newNode);
-                        }
+                            vm.Children.Clear();
 
-                        // A node with no children loses its button, so it cannot be expanded again
-                        // with nothing to show.
-                        if (result.Count == 0)
-                        {
-                            e.Node.IsExpandButtonVisible = DevExpress.Utils.DefaultBoolean.False;
-                        }
+                            foreach (var ch in result)
+                            {
+                                TreeListNode newNode = new TreeListNode(ch);
+                                // File types get no expand button; every other type shows one until it
+                                // is opened.
+                                if (ch.Tag.ServerResourceTypeID == (int)Common.Enums.ServerResourceTypeEnum.WebFile || ch.Tag.ServerResourceTypeID == (int)Common.Enums.ServerResourceTypeEnum.PhysicalFile)
+                                    newNode.IsExpandButtonVisible = DevExpress.Utils.DefaultBoolean.False;
+                                else
+                                    newNode.IsExpandButtonVisible = DevExpress.Utils.DefaultBoolean.True;
+                                e.Node.Nodes.Add(newNode);
+                            }
 
-                        vm.ChildsLoaded = true;
+                            // A node with no children loses its button, so it cannot be expanded again
+                            // with nothing to show.
+                            if (result.Count == 0)
+                            {
+                                e.Node.IsExpandButtonVisible = DevExpress.Utils.DefaultBoolean.False;
+                            }
+
+                            vm.ChildsLoaded = true;
+                        }
                     }
-                    treeList.EndDataUpdate();
+                    finally
+                    {
+                        treeList.EndDataUpdate();
+                    }
                 }
 
             }
@@ -230,7 +237,7 @@ namespace Dalraren.Servantt.UI.Forms
                         // below.
                         resources = await new ServerResourceService2().GetResourcesAsync(sr);
                         if (DontShowFiles)
-                            resources = resources.Where(x => x.ServerResourceTypeID != (int)Common.Enums.ServerResourceTypeEnum.WebFile);
+                            resources = resources.Where(x => x.ServerResourceTypeID != (int)Common.Enums.ServerResourceTypeEnum.WebFile && x.ServerResourceTypeID != (int)Common.Enums.ServerResourceTypeEnum.PhysicalFile);
                         if (DontShowFolders)
                             resources = resources.Where(x => x.ServerResourceTypeID != (int)Common.Enums.ServerResourceTypeEnum.WebFolder);
 
@@ -259,22 +266,22 @@ namespace Dalraren.Servantt.UI.Forms
         }
 
         /// <summary>
-        /// The target is taken from the node itself after the branches, replacing any parent-based
-        /// value set in them. A null TargetNode fails before the null check below is reached.
+        /// The target is the node itself, or its parent for rows dropped before or after it; a drop
+        /// onto empty space has no target node and so no target.
         /// </summary>
         private void dragDropManager_Drop(object sender, TreeListDropEventArgs e)
         {
-            ServerExplorerNode target;
+            ServerExplorerNode target = ((ServerExplorerTreeViewViewModel)e.TargetNode?.Content)?.Tag;
             if (e.DropTargetType == DropTargetType.InsertRowsAfter)
             {
                 MessageBox.Show("InsertRowsAfter");
-                target = ((ServerExplorerTreeViewViewModel)e.TargetNode.ParentNode.Content).Tag;
+                target = ((ServerExplorerTreeViewViewModel)e.TargetNode?.ParentNode?.Content)?.Tag;
             }
 
             else if (e.DropTargetType == DropTargetType.InsertRowsBefore)
             {
                 MessageBox.Show("InsertRowsBefore");
-                target = ((ServerExplorerTreeViewViewModel)e.TargetNode.ParentNode.Content).Tag;
+                target = ((ServerExplorerTreeViewViewModel)e.TargetNode?.ParentNode?.Content)?.Tag;
             }
 
             else if (e.DropTargetType == DropTargetType.InsertRowsIntoNode)
@@ -283,9 +290,8 @@ namespace Dalraren.Servantt.UI.Forms
             }
             else
                 MessageBox.Show("?");
-            target = ((ServerExplorerTreeViewViewModel)e.TargetNode.Content).Tag;
 
-            MessageBox.Show("Target: " + target.Name);
+            MessageBox.Show("Target: " + target?.Name);
 
             if (e.TargetNode != null)
             {

@@ -552,19 +552,17 @@ namespace Dalraren.Servantt.UI.Forms.DatabaseSync
                 this.ClearDatabaseAndFileSystemObjects();
             });
 
-            // A new scripter is built only for a connection string that matches the last one and
-            // is connected. Otherwise the existing scripter is reused as it is. If it is null,
-            // line 591 throws.
-            if (this.scripter != null && this.scripter.Database.ConnectionString.Equals(database.ConnectionString))
+            // A new scripter is built when there is none yet, when it is for another database, or
+            // when it is connected, so each compare starts afresh. Only a scripter of this
+            // database whose connection failed is reused as it is.
+            if (this.scripter == null || !this.scripter.Database.ConnectionString.Equals(database.ConnectionString)
+                || this.scripter.ConnectionStatus == SQLServerDatabaseExplorer.ConnectResult.Success)
             {
-                if (this.scripter.ConnectionStatus == SQLServerDatabaseExplorer.ConnectResult.Success)
+                this.scripter = this.CreateScripter(database);
+                if (scripter.Connect() != SQLServerDatabaseExplorer.ConnectResult.Success)
                 {
-                    this.scripter = this.CreateScripter(database);
-                    if (scripter.Connect() != SQLServerDatabaseExplorer.ConnectResult.Success)
-                    {
-                        MessageBox.Show("Could not connect to specified Server/Database", "Connection Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                        return;
-                    }
+                    MessageBox.Show("Could not connect to specified Server/Database", "Connection Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
                 }
             }
 
@@ -680,10 +678,10 @@ namespace Dalraren.Servantt.UI.Forms.DatabaseSync
 
         /// <summary>
         /// Builds four action lists from the checked, visible, allowed rows, matched to objects by
-        /// type and exact name. The first list writes database objects to the folder. The second
+        /// type and name. The first list writes database objects to the folder. The second
         /// drops from the database. The third applies folder objects to the database. The fourth
-        /// deletes folder files. The join is case-sensitive, unlike the lookups elsewhere in this
-        /// class.
+        /// deletes folder files. Names are joined ignoring case, as the rows are matched elsewhere in
+        /// this class.
         /// </summary>
         public void SyncDatabase(SQLServerDatabase database, string folderPath, bool dontApplyToSQL)
         {
@@ -695,29 +693,34 @@ namespace Dalraren.Servantt.UI.Forms.DatabaseSync
                 MessageBox.Show(this.ParentWindow, "Cannot Synch while compare operation is running", "Cannot Synch", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
+            if (this.applyActionsThread.IsBusy)
+            {
+                MessageBox.Show(this.ParentWindow, "Cannot Synch while a previous Synch is running", "Cannot Synch", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
             lock (synchedTreeViewNodesLock)
             {
                 var createInFolderToDb = this.DatabaseObjects.Join(this.synchedTreeView.Nodes.Where(x => x.CanUpdateFolderAction && x.UpdateFolder && x.IsVisible),
-                    db => new { db.Type, Name = db.FullName },
-                    selected => new { selected.Type, selected.Name },
+                    db => new { db.Type, Name = db.FullName.ToLower() },
+                    selected => new { selected.Type, Name = selected.Name.ToLower() },
                     (db, selected) => new Tuple<SQLObject, SqlObjectActionEnum>(db, selected.UpdateFolderAction));
 
                 var dropFromDbToDb = this.DatabaseObjects.Join(this.synchedTreeView.Nodes.Where(x => x.CanUpdateDatabaseAction && x.UpdateDatabase && x.IsVisible &&
                  x.UpdateDatabaseAction == SqlObjectActionEnum.DropObject),
-                    db => new { db.Type, Name = db.FullName },
-                    selected => new { selected.Type, selected.Name },
+                    db => new { db.Type, Name = db.FullName.ToLower() },
+                    selected => new { selected.Type, Name = selected.Name.ToLower() },
                     (db, selected) => new Tuple<SQLObject, SqlObjectActionEnum>(db, selected.UpdateDatabaseAction));
 
                 var createInDbToDb = this.FileSystemObjects.Join(this.synchedTreeView.Nodes.Where(x => x.CanUpdateDatabaseAction && x.UpdateDatabase && x.IsVisible),
-                    fs => new { fs.Type, Name = fs.FullName },
-                    selected => new { selected.Type, selected.Name },
+                    fs => new { fs.Type, Name = fs.FullName.ToLower() },
+                    selected => new { selected.Type, Name = selected.Name.ToLower() },
                     (fs, selected) => new Tuple<SQLObject, SqlObjectActionEnum>(fs, selected.UpdateDatabaseAction));
 
                 var createInFsToFs = this.FileSystemObjects.Join(this.synchedTreeView.Nodes.Where(x => x.CanUpdateFolderAction && x.UpdateFolder && x.IsVisible &&
                  x.UpdateFolderAction == SqlObjectActionEnum.DeleteScript),
-                   fs => new { fs.Type, Name = fs.FullName },
-                   selected => new { selected.Type, selected.Name },
+                   fs => new { fs.Type, Name = fs.FullName.ToLower() },
+                   selected => new { selected.Type, Name = selected.Name.ToLower() },
                    (fs, selected) => new Tuple<SQLObject, SqlObjectActionEnum>(fs, selected.UpdateFolderAction));
 
                 // Union removes equal tuples, so an object and action selected twice is applied
@@ -750,8 +753,7 @@ namespace Dalraren.Servantt.UI.Forms.DatabaseSync
                     }
                 };
 
-                // RunWorkerAsync throws when an earlier sync is still running. This check happens
-                // only for compare work, not for sync work.
+                // An earlier sync still running was refused above, so RunWorkerAsync does not throw.
                 this.applyActionsThread.RunWorkerAsync(syncher);
             }
         }

@@ -17,9 +17,9 @@ namespace Dalraren.Servantt.UI.Forms.Deployment
 
         private void cboTargetServer_SelectedIndexChanged(object sender, RoutedEventArgs e)
         {
-            // Picking a target server swaps the source area, not the target area, to a
-            // NodeChecking view, replacing any repository explorer shown there.
-            sourceStructure.Content = new NodeChecking();
+            // Picking a target server swaps the target area to a NodeChecking view, replacing any
+            // server explorer shown there.
+            targetStructure.Content = new NodeChecking();
         }
 
         private void btnSourceSelect_Click(object sender, RoutedEventArgs e)
