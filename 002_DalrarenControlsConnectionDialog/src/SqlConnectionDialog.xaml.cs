@@ -292,6 +292,8 @@ namespace Dalraren.Controls.ConnectionDialogs
 			if (cachedCredentials.Count() == 0)
 			{
 				cboDatabase.ItemsSource = null;
+				EnableOrDisableOK();
+				UpdateCurrentCredentials();
 				return;
 			}
 
@@ -411,6 +413,8 @@ namespace Dalraren.Controls.ConnectionDialogs
 			if (ctWindows || cachedCredentials.Count() == 0)
 			{
 				cbRememberPassword.IsChecked = true;
+				EnableOrDisableOK();
+				UpdateCurrentCredentials();
 				return;
 			}
 			// SingleOrDefault throws when more than one cached entry has the same server and
@@ -623,7 +627,8 @@ namespace Dalraren.Controls.ConnectionDialogs
 
 		/// <summary>
 		/// An existing entry matches on server, authentication type and, for SQL Server
-		/// authentication, login. The password is stored only when "Remember password" is checked.
+		/// authentication, login (ignoring case, as the cached logins are looked up). The password
+		/// is stored only when "Remember password" is checked.
 		/// </summary>
 		public void Connect_Click(object sender, RoutedEventArgs e)
 		{
@@ -631,7 +636,7 @@ namespace Dalraren.Controls.ConnectionDialogs
 			var creds = (from x in Credentials
 						 where x.Credential.Server.Equals(CurrentCredentials.Server)
 							   && x.Credential.IsIntegratedAuthentication == CurrentCredentials.IsIntegratedAuthentication
-							   && (x.Credential.IsIntegratedAuthentication || x.Credential.Login == CurrentCredentials.Login)
+							   && (x.Credential.IsIntegratedAuthentication || string.Equals(x.Credential.Login, CurrentCredentials.Login, StringComparison.InvariantCultureIgnoreCase))
 						 select x);
 
 			// Matching credential does not exist, create a new one.

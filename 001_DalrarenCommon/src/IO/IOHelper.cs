@@ -19,9 +19,9 @@ namespace Dalraren.Common.IO
         public static string ToShortPathName(string longName)
         {
             // Shares one static 256-char buffer across calls, so concurrent callers can overwrite
-            // each other's result; a longer path comes back empty or stale.
-            GetShortPathName(longName, shortNameBuffer, bufferSize);
-            return shortNameBuffer.ToString();
+            // each other's result; a failed call or a longer path comes back empty.
+            uint length = GetShortPathName(longName, shortNameBuffer, bufferSize);
+            return length > 0 && length < bufferSize ? shortNameBuffer.ToString() : "";
         }
 
         static uint bufferSize = 256;
