@@ -35,14 +35,14 @@ namespace Dalraren.Common.Console
         /// </summary>
         public static List<string> GetCommandLineParameterValues(string[] args, string parameterName)
         {
-            var parameterNames = new List<string>();
+            var parameterValues = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i].Trim().ToUpper().TrimStart('/') == parameterName.ToUpper())
                 {
                     if (i + 1 < args.Length)
                     {
-                        parameterNames.Add(args[i + 1]);
+                        parameterValues.Add(args[i + 1]);
                     }
                     else
                     {
@@ -50,7 +50,7 @@ namespace Dalraren.Common.Console
                     }
                 }
             }
-            return parameterNames;
+            return parameterValues;
         }
 
         public static string ReadPassword()
