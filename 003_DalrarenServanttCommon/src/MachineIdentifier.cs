@@ -54,8 +54,8 @@ namespace Dalraren.Servantt.Common
             if (identifiers1.Count == 0 && identifiers2.Count == 0)
                 return 1.0M;
 
-            decimal ans = +0.0M;
-            decimal max = (decimal)Math.Max(identifiers1.Count, identifiers2.Count);
+            decimal ans = 0.0M;
+            decimal max = Math.Max(identifiers1.Count, identifiers2.Count);
             decimal mod = 1.0M / max;
             foreach (string h1 in identifiers1)
             {

@@ -79,12 +79,11 @@ namespace Dalraren.Servantt.Common.MachineIdentifiers
             try
             {
                 ManagementClass mc = new ManagementClass("Win32_BaseBoard");
-                var instances2 = mc.GetInstances();
-                var enumerator = instances2.GetEnumerator();
+                var enumerator = mc.GetInstances().GetEnumerator();
                 // Only the first baseboard is read; when there is none, or the serial is null, the
                 // exception is caught and the list stays empty.
                 enumerator.MoveNext();
-                result.Add(((ManagementObject)enumerator.Current).Properties["SerialNumber"].Value.ToString());
+                result.Add(enumerator.Current.Properties["SerialNumber"].Value.ToString());
             }
             catch
             {

@@ -97,7 +97,7 @@ namespace Dalraren.Servantt.Common.Resources.Files
 
                             bool mountPoint = entry.EntryInfo.IsMountPoint || entry.EntryInfo.IsReparsePoint || entry.EntryInfo.IsSymbolicLink;
 
-                            Folder child = new Folder((string)entry.FullName, currentFolder.SymbolicCount + (mountPoint ? 1 : 0));
+                            Folder child = new Folder(entry.FullName, currentFolder.SymbolicCount + (mountPoint ? 1 : 0));
 
                             yield return child.FSInfo.FullName + "\\"; //Adiciona a barra que informa que é diretório
 
@@ -107,7 +107,7 @@ namespace Dalraren.Servantt.Common.Resources.Files
                         }
                         else
                         {
-                            File child = new File((string)entry.FullName);
+                            File child = new File(entry.FullName);
                             yield return child.FSInfo.FullName;
                         }
 
