@@ -650,7 +650,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                 // Flattens every create block of the cached table into one list, in block order.
                 // When this list is null, the scripter scripts the table on its own.
                 if (obj != null)
-                    createScripts = ((Dalraren.SQLServer.SQLObjects.Table)obj.Item1).CombinedCreateBlocks.SelectMany(x => x).Select(x => x.Script).ToList();
+                    createScripts = obj.Item1.CombinedCreateBlocks.SelectMany(x => x).Select(x => x.Script).ToList();
 
                 try
                 {
@@ -725,7 +725,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                     // when the ADD DEFAULT names a table absent from the batch result, and the
                     // caller swallows that exception, so nothing of the batch is cached and each
                     // table is scripted on its own.
-                    var objData = result.Single(x => x.Item1 is Table && ((Table)x.Item1).ObjectName.ToLower() ==  name.ToLower() && ((Table)x.Item1).Schema.ToLower() == schema.ToLower());
+                    var objData = result.Single(x => x.Item1 is Table && x.Item1.ObjectName.ToLower() ==  name.ToLower() && x.Item1.Schema.ToLower() == schema.ToLower());
 
                     // Finds the one create block whose scripts all carry classification 100 and
                     // that is not empty. The Single call below throws if no such block exists or
@@ -793,7 +793,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
                         // "null" is used and the Single lookup below throws.
                         var name = regex.Groups["Level0Type"].Value == "TABLE" ? regex.Groups["Level0Name"].Value : regex.Groups["Level1Type"].Value == "TABLE" ? regex.Groups["Level1Name"].Value : regex.Groups["Level2Type"].Value == "TABLE" ? regex.Groups["Level2Name"].Value : "null";
                         var schema = regex.Groups["Level0Type"].Value == "SCHEMA" ? regex.Groups["Level0Name"].Value : regex.Groups["Level1Type"].Value == "SCHEMA" ? regex.Groups["Level1Name"].Value : regex.Groups["Level2Type"].Value == "SCHEMA" ? regex.Groups["Level2Name"].Value : "null";
-                        var objData = result.Single(x => x.Item1 is Table && ((Table)x.Item1).ObjectName.ToLower() == name.ToLower() && ((Table)x.Item1).Schema.ToLower() == schema.ToLower());
+                        var objData = result.Single(x => x.Item1 is Table && x.Item1.ObjectName.ToLower() == name.ToLower() && x.Item1.Schema.ToLower() == schema.ToLower());
                         
                         // Each extended property becomes its own one-script block with
                         // classification 13, added after the table's existing blocks.
@@ -1026,7 +1026,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
 
                 List<SQLScript> createScripts = null;
                 if (obj != null)
-                    createScripts = ((Dalraren.SQLServer.SQLObjects.View)obj.Item1).CombinedCreateBlocks.SelectMany(x => x).Select(x => x.Script).ToList();
+                    createScripts = obj.Item1.CombinedCreateBlocks.SelectMany(x => x).Select(x => x.Script).ToList();
 
                 try
                 {
