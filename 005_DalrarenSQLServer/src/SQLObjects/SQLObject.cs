@@ -154,14 +154,14 @@ namespace Dalraren.SQLServer.SQLObjects
             UnknownBlock?.Invoke(this, e);
         }
 
+        // Each block is classified once, so an unknown one is reported once.
+        readonly Dictionary<SQLScript, int> classifications = new Dictionary<SQLScript, int>();
+
         /// <summary>
         /// Moves the run of blocks at the front of scriptParts whose classification passes filter
         /// into output, as one group, and tells whether it took any. With removeEmptyLines, blank
         /// blocks at the front are dropped first. isMainScript and assumeIfSingle change nothing.
         /// </summary>
-        // Each block is classified once, so an unknown one is reported once.
-        readonly Dictionary<SQLScript, int> classifications = new Dictionary<SQLScript, int>();
-
         protected bool Extract(Func<int, bool> filter, List<SQLScript> scriptParts, List<List<SQLScript.ClassifiedScript>> output, bool isMainScript = false, bool removeEmptyLines = false, bool assumeIfSingle = false)
         {
             var taken = new List<SQLScript.ClassifiedScript>();
