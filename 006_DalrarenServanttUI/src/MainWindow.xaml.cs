@@ -657,7 +657,7 @@ namespace Dalraren.Servantt.UI
                 // Tried before the current layout because both share the same XML element names.
                 // Only the older shape, with string Databases, is expected to yield entries here.
                 var oldManager = new ConfigurationManager<ConnectionsConfiguration127>("Servantt", "Connections");
-                var oldConfig = (ConnectionsConfiguration127)((object)oldManager.Load());
+                var oldConfig = (ConnectionsConfiguration127)oldManager.Load();
                 if (oldConfig != null)
                 {
                     var files = oldConfig.Connections.SelectMany(x => x.Databases).Count();
@@ -684,7 +684,7 @@ namespace Dalraren.Servantt.UI
             }
             try
             {
-                loadedConfig = (ConnectionsConfiguration128)((object)manager.Load());
+                loadedConfig = (ConnectionsConfiguration128)manager.Load();
                 if (loadedConfig != null)
                 {
                     // The last layout tried: taken whenever it holds a connections list, also
@@ -979,7 +979,7 @@ namespace Dalraren.Servantt.UI
             {
                 var dialog = new SecureCredentialsLibrary.CredentialsDialog("Servantt");
                 dialog.SaveDisplayed = false;
-                var win32 = new WindowInteropHelper((Window)this);
+                var win32 = new WindowInteropHelper(this);
                 if (name != null)
                 {
                     dialog.AlwaysDisplay = true;
@@ -1191,7 +1191,7 @@ namespace Dalraren.Servantt.UI
         ServanttConfig LoadConfig()
         {
             var manager = new ConfigurationManager<ServanttConfig>("Servantt", null);
-            ServanttConfig config = (ServanttConfig)((object)manager.Load());
+            ServanttConfig config = (ServanttConfig)manager.Load();
             if (config == null)
             {
                 config = new ServanttConfig();
