@@ -16,7 +16,7 @@ using Status = Dalraren.Servantt.UI.Forms.DatabaseSync.DatabaseSyncItem.StatusEn
 
 namespace Dalraren.Tests
 {
-    // 006's WPF windows cannot run here; these go through the parts of its jobs that need no window.
+    // Servantt.exe's WPF windows cannot run here; these go through the parts of its jobs that need no window.
     [Collection("Port 50380")]
     public class ServanttUITests
     {

@@ -1,5 +1,5 @@
 // Stand-in for DevExpress WPF, which no registry serves here. Only the types and members that
-// 006_DalrarenServanttUI uses (all in its deployment and explorer screens), built on WPF's own
+// Dalraren.Servantt.UI uses (all in its deployment and explorer screens), built on WPF's own
 // controls: the tab control is a TabControl, the layout control stacks and labels its items, the
 // tree list is a TreeView whose nodes follow ChildNodesPath and raise NodeExpanded, and its
 // drag-drop manager hands the dragged node to Drop.

@@ -1,5 +1,5 @@
 // Stand-in for Telerik UI for WPF, which no registry serves here. Only the types and members that
-// 006_DalrarenServanttUI uses, built on WPF's own controls: the ribbon is a tab control of button
+// Dalraren.Servantt.UI uses, built on WPF's own controls: the ribbon is a tab control of button
 // rows, the docking control a dock panel of pane groups (tab controls), the grid a DataGrid that
 // applies its filter descriptors, the context menu a ContextMenu that knows the row it was opened on.
 using System;
