@@ -95,10 +95,10 @@ namespace Dalraren.SQLServer.SQLObjects
             // Expects two bracketed parts: index 0 is the object name, index 1 the schema or
             // owner.
             var parts = ParseBracketedIdentifiers(bracketedIdentifier, 2);
-            var obj = parts[0];
+            var name = parts[0];
             var schemaOrOwner = parts[1];
 
-            return new UserDefinedDataType(obj, schemaOrOwner);
+            return new UserDefinedDataType(name, schemaOrOwner);
         }
 
         public static new UserDefinedDataType FromScript(SQLScript scriptCreate, string fileNameIdentifier)

@@ -95,10 +95,10 @@ namespace Dalraren.SQLServer.SQLObjects
             // Expects two bracketed parts: index 0 is the object name, index 1 the schema or
             // owner.
             var parts = ParseBracketedIdentifiers(bracketedIdentifier, 2);
-            var obj = parts[0];
+            var name = parts[0];
             var schemaOrOwner = parts[1];
 
-            return new UserDefinedTableType(obj, schemaOrOwner);
+            return new UserDefinedTableType(name, schemaOrOwner);
         }
 
         public static new UserDefinedTableType FromScript(SQLScript scriptCreate, string fileNameIdentifier)
