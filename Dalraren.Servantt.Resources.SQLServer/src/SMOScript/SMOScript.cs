@@ -22,7 +22,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.SMOScript
         {
 
 
-            string outputPath = outputPath = ConsoleHelper.GetCommandLineParameterValue(args, "outputpath");
+            string outputPath = ConsoleHelper.GetCommandLineParameterValue(args, "outputpath");
 
             SQLServerCredentials credentials = new SQLServerCredentials(new Dalraren.SQLServer.SQLServer("localhost"), "sa", "<password>");
             Scripter.ConsoleFSDatabaseScripter scripter = new Scripter.ConsoleFSDatabaseScripter(args);

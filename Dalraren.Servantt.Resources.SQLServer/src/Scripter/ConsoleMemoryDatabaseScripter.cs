@@ -84,7 +84,7 @@ namespace Dalraren.Servantt.Resources.SQLServer.Scripter
         /// </summary>
         private string GetOutputPathFromCommandLineOrCurrentPath()
         {
-            string outputPath = outputPath = ConsoleHelper.GetCommandLineParameterValue(Args, "outputpath");
+            string outputPath = ConsoleHelper.GetCommandLineParameterValue(Args, "outputpath");
             if (outputPath == null)
                 outputPath = Directory.GetCurrentDirectory();
 
